@@ -100,6 +100,7 @@ namespace ElmeTro.Network
             if (Socket.Connected)
             {
                 m_closed = false;
+                m_receiving = 1;
                 RequestData();
             }
 

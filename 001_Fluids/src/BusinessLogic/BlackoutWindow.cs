@@ -9,7 +9,7 @@ namespace Fluids.BusinessLogic
     /// </summary>
     public class BlackoutWindow : Window
     {
-        public const int AppearDuration = 300;
+        public int AppearDuration { get { return 300; } }
 
         private float m_blackoutValue;
         private float m_blackoutVector;

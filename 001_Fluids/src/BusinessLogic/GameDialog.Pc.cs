@@ -1,5 +1,4 @@
 using ElmeTro.Utility;
-using ElmeTro.OpenTkMobile;
 using ElmeTro.UI;
 
 namespace Fluids.BusinessLogic
@@ -102,6 +101,11 @@ namespace Fluids.BusinessLogic
             controller.Windows.Add(this);
             IsFocusable = true;
             FocusNext();
+        }
+
+        public enum ResultButton
+        {
+            Button1 = 1
         }
 
         public event System.Action<int> OnResult;

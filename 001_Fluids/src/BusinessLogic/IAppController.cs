@@ -1,5 +1,4 @@
 using Fluids.Content;
-using ElmeTro.Media;
 
 namespace Fluids.BusinessLogic
 {
@@ -16,7 +15,11 @@ namespace Fluids.BusinessLogic
 		Comics = 6,
 		Credits = 7,
 		Upgrades = 8,
-		Settings = 9
+		Settings = 9,
+		Back = 10,
+		// Leaving the market only slides it away and reveals the screen beneath.
+		StageMap = Back,
+		Start = Main
 	}
 
 	/// <summary>

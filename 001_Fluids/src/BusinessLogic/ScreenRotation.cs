@@ -19,5 +19,6 @@ namespace Fluids.BusinessLogic
         AnyLandscape = LandscapeLeft | LandscapeRight,
         CurrentPortrait = AnyPortrait | Current,
         CurrentLandscape = AnyLandscape | Current,
+        All = AnyPortrait | AnyLandscape,
     }
 }

@@ -570,17 +570,17 @@ namespace Fluids.BusinessLogic.MiniGames
                                                         {
                                                             if (posNode.Name == "X")
                                                             {
-                                                                x = ContentManager.ParseFloat(posNode.InnerText);
+                                                                x = ContentManager.ParseFloat(posNode.InnerText, 0);
                                                             }
                                                             else if (posNode.Name == "Y")
                                                             {
-                                                                y = ContentManager.ParseFloat(posNode.InnerText);
+                                                                y = ContentManager.ParseFloat(posNode.InnerText, 0);
                                                             }
                                                         }
                                                     }
                                                     else if (itemChildNode.Name == "Rotation")
                                                     {
-                                                        rotation = ContentManager.ParseFloat(itemChildNode.InnerText);
+                                                        rotation = ContentManager.ParseFloat(itemChildNode.InnerText, 0);
                                                     }
                                                 }
 
@@ -818,7 +818,7 @@ namespace Fluids.BusinessLogic.MiniGames
 
                 switch (template.ShapeType)
                 {
-                    case ((int) ShapeType.Polygon):
+                    case ((int) ShapeType.ComplexShape):
                     {
                         var polygons = new List<Vertices>();
                         var xScale = 1f;
@@ -846,12 +846,12 @@ namespace Fluids.BusinessLogic.MiniGames
                         FixtureFactory.AttachCompoundPolygon(polygons, density, body);
                     }
                     break;
-                    case ((int) ShapeType.Rectangle):
+                    case ((int) ShapeType.RectangleShape):
                     {
                         FixtureFactory.AttachRectangle(width, height, density, new Microsoft.Xna.Framework.Vector2(0, 0), body);
                     }
                     break;
-                    case ((int) ShapeType.Circle):
+                    case ((int) ShapeType.CircleShape):
                     {
                         FixtureFactory.AttachCircle(width/2, density, body);
                     }
@@ -1062,7 +1062,7 @@ namespace Fluids.BusinessLogic.MiniGames
                         (m_metaballs[i].Position.X >= m_maxX) ||
                         (m_metaballs[i].Position.Y > m_maxY))
                     {
-                        ((GameController) Controller).RecordAchievement("edge");
+                        ((GameController) Controller).RecordAchievement("edge", 1);
                         RecordExit(MetaballColor.Black, m_metaballs[i], true);
                         m_metaballs[i].Disappear(m_metaballs[i].Position);
                         m_metaballsActive--;
@@ -1418,7 +1418,7 @@ namespace Fluids.BusinessLogic.MiniGames
 
             if (!edge && (exitColor == MetaballColor.Black))
             {
-                ((GameController) Controller).RecordAchievement("hole");
+                ((GameController) Controller).RecordAchievement("hole", 1);
             }
 
             // This limit is read but not used in any decision below.

@@ -160,6 +160,43 @@ namespace Fluids.BusinessLogic.Screens
 		}
 
 		/// <summary>
+		/// The mirror of Appear: slides out the way given, or fades, and then leaves the windows.
+		/// None leaves at once.
+		/// </summary>
+		public virtual void Remove(ScreenAnimation animation)
+		{
+			Controlling = false;
+			switch (animation)
+			{
+				case ScreenAnimation.Left:
+					Move(new Vector2(-Controller.ScreenWidth, 0), AppearDuration, base.Remove);
+					break;
+				case ScreenAnimation.Right:
+					Move(new Vector2(Controller.ScreenWidth, 0), AppearDuration, base.Remove);
+					break;
+				case ScreenAnimation.Top:
+					Move(new Vector2(0, -Controller.ScreenHeight), AppearDuration, base.Remove);
+					break;
+				case ScreenAnimation.Bottom:
+					Move(new Vector2(0, Controller.ScreenHeight), AppearDuration, base.Remove);
+					break;
+				case ScreenAnimation.Fade:
+					Sprite.Fade(AppearDuration);
+					foreach (var t in Children)
+					{
+						t.Sprite.Fade(AppearDuration);
+					}
+					// Standing still for the fade's duration, so that a new Appear (its Reset) cancels
+					// the removal.
+					Move(Position, AppearDuration, base.Remove);
+					break;
+				default:
+					base.Remove();
+					break;
+			}
+		}
+
+		/// <summary>
 		/// Each group is checked through its label because InitUI creates the icon and the label
 		/// together.
 		/// </summary>

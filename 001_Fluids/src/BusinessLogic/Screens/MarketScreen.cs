@@ -232,7 +232,7 @@ namespace Fluids.BusinessLogic.Screens
 
     private void HandleBackPress(ButtonObject t)
     {
-      m_parent.SwitchScreen(this, ApplicationScreen.StageSelect);
+      m_parent.SwitchScreen(this, ApplicationScreen.StageSelect, true);
     }
 
     public override void Appear(ScreenAnimation animation)
@@ -322,7 +322,7 @@ namespace Fluids.BusinessLogic.Screens
       processed = m_market.Touch(x, y, press, unpress, pointer);
       if (!processed && !m_market.HitTest(x, y) && unpress)
       {
-        m_parent.SwitchScreen(this, ApplicationScreen.StageMap);
+        m_parent.SwitchScreen(this, ApplicationScreen.StageMap, true);
       }
 
       return true;
@@ -342,7 +342,7 @@ namespace Fluids.BusinessLogic.Screens
 
     private void OnBack()
     {
-      m_parent.SwitchScreen(this, ApplicationScreen.StageMap);
+      m_parent.SwitchScreen(this, ApplicationScreen.StageMap, true);
     }
   }
 }

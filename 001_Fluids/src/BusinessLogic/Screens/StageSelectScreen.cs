@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Fluids.BusinessLogic.Entities;
 using ElmeTro.UI;
 using ElmeTro.Utility;
 using System.IO;
