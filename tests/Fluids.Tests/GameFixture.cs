@@ -110,6 +110,16 @@ namespace Fluids.Tests
             }
         }
 
+        protected static bool Shown(OpenGLGame game, WindowObject window)
+        {
+            for (int i = 0; i < game.Windows.Count; i++)
+            {
+                if (game.Windows[i] == window)
+                    return true;
+            }
+            return false;
+        }
+
         protected static WindowObject Top(OpenGLGame game)
         {
             return game.Windows[game.Windows.Count - 1];

@@ -241,14 +241,15 @@ namespace Fluids.BusinessLogic
          // The clock is refreshed before anything in this frame reads the time.
          GameTime.UpdateNow();
          
-         InternalUpdate();
-         
          // This runs again whenever every window has closed. Each time it reloads preferences,
          // rebuilds all four screens and pushes a new stage select screen.
          if (Windows.Count == 0)
          {
             Init();
          }
+         
+         // After Init, so that the energy timer runs from the loaded replenish time.
+         InternalUpdate();
          
          List<int> toRemove = null;
          for (int i = 0; i < m_delayedActions.Count; ++i)
