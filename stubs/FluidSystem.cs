@@ -43,6 +43,8 @@ namespace StasisGame.Systems
         private const float s_interaction = 0.45f;
         /// <summary>Share of the overlap undone per constraint pass.</summary>
         private const float s_stiffness = 0.5f;
+        /// <summary>Most a pair is pushed apart in one pass, so that packed drops spread gently.</summary>
+        private const float s_maxShift = 0.01f;
         /// <summary>Velocity share exchanged per second with neighbours, so drops settle together.</summary>
         private const float s_viscosity = 2f;
         /// <summary>Fraction of the velocity lost per second by a particle touching a fixture.</summary>
@@ -58,6 +60,8 @@ namespace StasisGame.Systems
         private readonly List<Particle> m_particles = new List<Particle>();
         private Vector2 m_gravity;
         private Vector2[] m_previous = new Vector2[0];
+        /// <summary>How far the particles were pushed apart from each other in this substep.</summary>
+        private Vector2[] m_pushed = new Vector2[0];
         private bool[] m_touching = new bool[0];
         private int m_created;
 
@@ -97,6 +101,7 @@ namespace StasisGame.Systems
             if (m_previous.Length < count)
             {
                 m_previous = new Vector2[count * 2];
+                m_pushed = new Vector2[count * 2];
                 m_touching = new bool[count * 2];
             }
 
@@ -109,6 +114,7 @@ namespace StasisGame.Systems
                 {
                     var p = m_particles[i];
                     m_previous[i] = p.position;
+                    m_pushed[i] = new Vector2(0, 0);
                     m_touching[i] = false;
                     if (IsFarOutside(p.position))
                     {
@@ -133,12 +139,14 @@ namespace StasisGame.Systems
                 }
 
                 // The velocity is what the constraints let the particle travel, so motion into
-                // a surface is lost and motion along it is kept, less a little friction.
+                // a surface is lost and motion along it is kept, less a little friction. Being
+                // pushed apart by neighbours only moves a particle: it gains no speed from it, so
+                // a packed fluid spreads without bursting.
                 var slide = 1 - s_friction * dt;
                 for (var i = 0; i < count; i++)
                 {
                     var p = m_particles[i];
-                    p.velocity = (p.position - m_previous[i]) * (1 / dt);
+                    p.velocity = (p.position - m_previous[i] - m_pushed[i]) * (1 / dt);
                     if (m_touching[i])
                     {
                         p.velocity = p.velocity * slide;
@@ -190,9 +198,11 @@ namespace StasisGame.Systems
                         dir = new Vector2((float) Math.Cos(angle), (float) Math.Sin(angle));
                     }
 
-                    var shift = dir * ((s_interaction - dist) * s_stiffness * 0.5f);
+                    var shift = dir * Math.Min((s_interaction - dist) * s_stiffness * 0.5f, s_maxShift);
                     a.position = a.position - shift;
                     b.position = b.position + shift;
+                    m_pushed[i] = m_pushed[i] - shift;
+                    m_pushed[j] = m_pushed[j] + shift;
                 }
             }
         }
