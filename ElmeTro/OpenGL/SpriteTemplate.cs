@@ -59,13 +59,11 @@ namespace ElmeTro.OpenGL
     public class SpriteAnimation
     {
         public readonly SpriteAtlas Atlas;
-        public readonly float Speed;
         public readonly Vector2 Pivot;
 
-        public SpriteAnimation(SpriteAtlas atlas, float speed, float pivotX, float pivotY)
+        public SpriteAnimation(SpriteAtlas atlas, float pivotX, float pivotY)
         {
             Atlas = atlas;
-            Speed = speed;
             Pivot = new Vector2(pivotX, pivotY);
         }
     }
@@ -143,7 +141,7 @@ namespace ElmeTro.OpenGL
 
         public void RegisterAnimation(int animationId, SpriteAtlas atlas, float speed, float pivotX, float pivotY)
         {
-            m_animations[animationId] = new SpriteAnimation(atlas, speed, pivotX, pivotY);
+            m_animations[animationId] = new SpriteAnimation(atlas, pivotX, pivotY);
         }
 
         /// <summary>
