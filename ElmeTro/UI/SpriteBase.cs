@@ -51,7 +51,7 @@ namespace ElmeTro.UI
             set { m_pivotShift = value; }
         }
 
-        public virtual int Frame
+        public int Frame
         {
             get { return m_frame; }
             set { m_frame = value; }
