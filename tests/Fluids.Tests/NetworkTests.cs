@@ -7,6 +7,7 @@ using System.Threading;
 
 using ElmeTro.Network;
 using ElmeTro.Utility;
+using NetworkExample;
 using Xunit;
 
 namespace Fluids.Tests
@@ -164,43 +165,6 @@ namespace Fluids.Tests
                 Thread.Sleep(10);
             }
             return false;
-        }
-
-        /// <summary>
-        /// A client whose packets start with a 4-byte int holding their total length.
-        /// </summary>
-        private sealed class LengthClient : ClientBase
-        {
-            private readonly Queue<byte[]> m_packets = new Queue<byte[]>();
-
-            public LengthClient()
-                : base(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp), 4)
-            {
-            }
-
-            public Queue<byte[]> Packets
-            {
-                get { return m_packets; }
-            }
-
-            public void Open(IPAddress address, int port)
-            {
-                Closed = true;
-                Connect(address, port);
-            }
-
-            protected override int PacketSize(byte[] header)
-            {
-                return BitConverter.ToInt32(header, 0);
-            }
-
-            protected override void EnqueueIncomingPacket(byte[] data, int size)
-            {
-                byte[] packet = new byte[size];
-                Buffer.BlockCopy(data, 0, packet, 0, size);
-                BufferPool.Instance.ReleaseBuffer(data);
-                m_packets.Enqueue(packet);
-            }
         }
 
         /// <summary>
