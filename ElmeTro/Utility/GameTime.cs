@@ -23,13 +23,18 @@ namespace ElmeTro.Utility
     }
 
     /// <summary>
-    /// The wall clock, for what must survive a restart of the program (energy refill).
+    /// The wall clock to the whole second, for what must survive a restart of the program
+    /// (energy refill); the refill countdown changes once a second, not on every frame.
     /// </summary>
     public static class CustomDateTime
     {
         public static DateTime Now
         {
-            get { return DateTime.Now; }
+            get
+            {
+                DateTime now = DateTime.Now;
+                return new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond, now.Kind);
+            }
         }
     }
 }
