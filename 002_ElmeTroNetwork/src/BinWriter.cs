@@ -203,9 +203,9 @@ namespace ElmeTro.Network
             else if (value is double)
                 Set(position, (double)value);
             else if (value is byte[])
-                Set(position, (byte[])value);
+                Set(position, (byte[])value, ((byte[])value).Length);
             else if (value is string)
-                Set(position, (string)value);
+                SetObject(position, Encoding.UTF8.GetBytes((string)value + "\0"));
             else if (value.GetType().IsEnum)
                 Set(position, Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())));
             else

@@ -79,6 +79,7 @@ namespace ElmeTro.Network
             catch (Exception e)
             {
                 m_closed = true;
+                m_connecting = false;
                 System.Console.WriteLine("Error connecting to network server ({0}:{1}), {2}", address.ToString(), port, e);
             }
         }
@@ -195,7 +196,10 @@ namespace ElmeTro.Network
                         break;
                     m_lastSize = PacketSize(m_lastHeader);
                     if (m_lastSize == -1)
+                    {
+                        m_lastSize = 0;
                         return;
+                    }
                     if (m_lastSize < m_headerSize)
                     {
                         Console.Error.WriteLine("FlushReceive error: invalid packet size " + m_lastSize);
@@ -248,7 +252,10 @@ namespace ElmeTro.Network
         private void OnSend(IAsyncResult asyncResult)
         {
             if (Closed)
+            {
+                BufferPool.Instance.ReleaseBuffers((IList<ArraySegment<byte>>)asyncResult.AsyncState);
                 return;
+            }
 
             IList<ArraySegment<byte>> buffers = asyncResult.AsyncState as IList<ArraySegment<byte>>;
 

@@ -53,6 +53,8 @@ namespace Fluids.Tests
                 Assert.Throws<Exception>(() => writer.WriteObject(DateTime.Now));
                 Assert.Equal(length, writer.Length);
                 writer.Set(0, 0x01020304);
+                writer.SetObject(length - 9, new byte[] { 8 });
+                writer.SetObject(length - 8, "\u00e9");
 
                 List<byte> expected = new List<byte>();
                 expected.AddRange(BitConverter.GetBytes(0x01020304));
@@ -67,6 +69,9 @@ namespace Fluids.Tests
                     expected.AddRange(BitConverter.GetBytes(value));
                 expected.Add(7);
                 expected.AddRange(BitConverter.GetBytes(1L << 40));
+                // SetObject wrote a byte array over the 7, then a string over the long's first bytes.
+                expected.RemoveRange(length - 9, 4);
+                expected.InsertRange(length - 9, new byte[] { 8, 0xC3, 0xA9, 0 });
                 Assert.Equal(expected.ToArray(), Written(writer));
             }
         }
@@ -121,6 +126,34 @@ namespace Fluids.Tests
                 }
                 Assert.True(loop.WaitForPackets(1), "split packet never arrived");
                 Assert.Equal(split, loop.Client.Packets.Dequeue());
+
+                // A header whose size the client cannot tell (-1) is dropped and the stream goes on.
+                loop.Peer.Send(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF });
+                loop.Peer.Send(first);
+                Assert.True(loop.WaitForPackets(1), "packet after the -1 header never arrived");
+                Assert.Equal(first, loop.Client.Packets.Dequeue());
+                Assert.False(loop.Client.Closed);
+            }
+        }
+
+        [Fact]
+        public void Client_ConnectsAgainAfterAConnectThatFailedAtOnce()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            LengthClient client = new LengthClient();
+            try
+            {
+                // The client's socket is IPv4, so an IPv6 address fails inside Connect itself.
+                client.Open(IPAddress.IPv6Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                Assert.False(client.Connecting);
+                client.Open(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                Assert.True(WaitFor(() => !client.Closed && !client.Connecting, null, TimeoutMs), "client did not connect");
+            }
+            finally
+            {
+                client.Disconnect();
+                listener.Stop();
             }
         }
 

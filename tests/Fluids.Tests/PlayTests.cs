@@ -1,10 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using ElmeTro.UI;
 using ElmeTro.Utility;
 using Fluids.BusinessLogic;
 using Fluids.BusinessLogic.MiniGames;
 using Fluids.BusinessLogic.Screens;
 using Fluids.Code;
+using Fluids.Content;
 using Xunit;
 
 namespace Fluids.Tests
@@ -108,6 +111,41 @@ namespace Fluids.Tests
             Assert.False(screen.Game.IsRunning);
             Assert.Null(game.Player.GetLevelHistory("red", "2"));
             Assert.Contains("hole", achievements);
+        }
+
+        /// <summary>
+        /// A wall under a rotate and a move marker both turns and moves.
+        /// </summary>
+        [Fact]
+        public void TwoMarkersOverOneWallBothApply()
+        {
+            OpenGLGame game = NewGame();
+            LevelTemplate red = game.ContentManager.GetStage("red").GetLevel("3");
+            string file = Path.Combine(Path.GetDirectoryName(typeof(ElmeTro.OpenGL.TextureManager).Assembly.Location), "assets/levels/two_markers.xml");
+            string items = "";
+            foreach (string name in new[] { "wall_h_short", "rotate_cw", "move" })
+                items += "<Item><asset_name>objects\\" + name + "</asset_name><Position><X>1024</X><Y>1000</Y></Position><Rotation>0</Rotation></Item>";
+            File.WriteAllText(file, "<Level><Layers><Layer Name=\"Objects\"><Items>" + items + "</Items></Layer></Layers></Level>");
+            try
+            {
+                LevelTemplate level = new LevelTemplate("red", "3", red.BackgroundId, red.Time, red.TwoStarsScore, red.ThreeStarsScore, "levels/two_markers.xml", red.Target, null);
+                Metaballs field = new Metaballs(Top(game), game, game.Player, Vector2.Zero, game.ContentManager, level);
+                WindowObject wall = Find(field, "wall_h_short")[0];
+                Vector2 start = wall.Position;
+                field.Start();
+                for (int i = 0; i < 30; i++)
+                {
+                    Thread.Sleep(20);
+                    GameTime.UpdateNow();
+                    field.Update();
+                }
+                Assert.NotEqual(0, wall.Rotation);
+                Assert.NotEqual(start.Y, wall.Position.Y);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
@@ -229,6 +267,21 @@ namespace Fluids.Tests
             RunUntil(game, () => Top(game).GetType().Name == "GameDialog");
             Assert.Same(Field<LevelSelectScreen>(game, "m_levelSelectScreen"), game.Windows[game.Windows.Count - 2]);
             Assert.False(screen.Game.IsRunning);
+
+            // The dialog's heart image fits before its text lines, which start right of it.
+            WindowObject heart = Find(Top(game), "purchase_heart")[0];
+            float right = heart.Position.X + heart.Sprite.Size.X * heart.Scale;
+            Assert.True(right > heart.Position.X);
+            int lines = 0;
+            foreach (WindowObject child in Top(game).Children)
+            {
+                if (child is LabelObject && child.Position.Y > heart.Position.Y && child.Position.Y < 590)
+                {
+                    Assert.True(child.Position.X >= right, child.Position.X + " < " + right);
+                    lines++;
+                }
+            }
+            Assert.True(lines > 0);
         }
 
         /// <summary>

@@ -39,6 +39,14 @@ namespace Fluids.Tests
             game = NewGame(player: player);
             Assert.Single(Find(Top(game), "stage_icon_green"));
             Assert.Single(Find(Top(game), "stage_icon_red_lock"));
+
+            // A map image wider than the screen is fitted to its width and centred.
+            game.RegisterSpriteTemplate("stages_back", 2f, 0, 0, 0);
+            game.RegisterFramedAnimation("stages_back", 0, "stages_ui", "stages_ui", 0, 0, 0, "stages_back");
+            StageSelectScreen map = new StageSelectScreen(game, player);
+            WindowObject back = Field<WindowObject>(map, "m_back");
+            Assert.Equal(map.Sprite.Size.X, back.Sprite.Size.X * back.Scale, 2);
+            Assert.Equal(0, back.Position.X, 2);
         }
 
         [Fact]
@@ -82,6 +90,12 @@ namespace Fluids.Tests
                     numbers.Add(((LabelObject)element).Text);
             }
             Assert.Equal(new[] { "1", "2" }, numbers);
+
+            // A background wider than the screen is fitted to its width.
+            game.RegisterSpriteTemplate("level_select_1", 2f, 0, 0, 0);
+            game.RegisterFramedAnimation("level_select_1", 0, "stage_1_back", "stage_1_back", 0, 0, 0, "level_select_1");
+            WindowObject back = Field<WindowObject>(new LevelSelectScreen(game, player), "m_back");
+            Assert.Equal(levels.Sprite.Size.X, back.Sprite.Size.X * back.Scale, 2);
 
             Click(game, Find(levels, "map_button")[0]);
             WaitForScreen(game, typeof(StageSelectScreen));

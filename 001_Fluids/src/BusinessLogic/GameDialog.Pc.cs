@@ -17,9 +17,9 @@ namespace Fluids.BusinessLogic
             Scale = Controller.ButtonScale * (Controller.IsSmallScreen ? 1 : 0.85f);
             // Centred horizontally, and vertically within the area between the top and bottom
             // padding.
-            var pos = new Vector2((Controller.ScreenWidth - Sprite.Size.X * Scale) / 2, (Controller.ScreenHeight - Controller.BottomPadding - Controller.TopPadding - Sprite.Size.Y * Scale) / 2);
+            var pos = new Vector2((Controller.ScreenWidth - Sprite.Size.X * Scale) / 2, Controller.TopPadding + (Controller.ScreenHeight - Controller.BottomPadding - Controller.TopPadding - Sprite.Size.Y * Scale) / 2);
             // Starts above the screen and slides down to pos over AppearDuration.
-            Position = new Vector2(pos.X, -Sprite.Size.Y / Scale);
+            Position = new Vector2(pos.X, -Sprite.Size.Y * Scale);
             Move(pos, AppearDuration);
 
             // Dividing by the window's scale means children drawn at s appear on screen at
@@ -42,8 +42,9 @@ namespace Fluids.BusinessLogic
             var texts = text.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
 
             var ax = 190f;
-            // With an image, text starts at x 155 instead of 190.
-            var ax2 = string.IsNullOrEmpty(image) ? ax : 155;
+            // With an image, text starts 155 further right, at x 345, and the image fills the gap
+            // from 180 to 335.
+            var ax2 = string.IsNullOrEmpty(image) ? ax : ax + 155;
             if (!string.IsNullOrEmpty(image))
             {
                 var imageBack = new WindowObject(this, controller.CreateSprite(image, new Vector2(ax - 10, 280)));
@@ -96,7 +97,7 @@ namespace Fluids.BusinessLogic
             else
                 back.Position += new Vector2(Sprite.Size.X / 2 - 150 * s, 0);
 
-            Position = new Vector2(pos.X, -Sprite.Size.Y / Scale);
+            Position = new Vector2(pos.X, -Sprite.Size.Y * Scale);
             Move(pos, AppearDuration);
             controller.Windows.Add(this);
             IsFocusable = true;

@@ -81,7 +81,7 @@ namespace Fluids.BusinessLogic
                     {
                         case "Locale": return "pt-br";
                         case "AppName": return "Cores da Magia";
-                        case "NotEnough": return "Você não tem amuletos suficientes para comprar{0}.";
+                        case "NotEnough": return "Você não tem amuletos suficientes para comprar {0}.";
                         case "PurchaseQuestion": return "Proceder com a compra?";
                         case "PurchaseError": return "Erro na compra";
                         case "ConfirmPurchase": return "Confirmar Compra";

@@ -149,9 +149,8 @@ namespace Fluids.Code {
 		/// <param name="directory">Directory to test</param>
 		/// <returns>True if data can be stored in directory</returns>
 		public static Boolean HasWriteAccess(String directory) {
-			// The test file name is joined to the directory text without a separator, so it lands
-			// beside the directory, not inside it.
-			String tempFile = directory + ".dummy.tmp";
+			// The test file is created inside the directory.
+			String tempFile = Path.Combine(directory, ".dummy.tmp");
 			try {
 				// Creating the directory is part of the test; it may remain even when false is
 				// returned.

@@ -669,13 +669,17 @@ namespace Fluids.BusinessLogic.MiniGames
                 }
 
                 // The static body and its sprite are rebuilt as kinematic. bodyProxy is null when
-                // the body came from somewhere other than this object list.
-                var b = (WindowObject) body.UserData;
-                m_world.RemoveBody(body);
-                b.Remove();
-                body = CreateObject(bodyProxy,
-                                    m_simulationScale/m_fieldScale,
-                                    BodyType.Kinematic);
+                // an earlier marker over the same object has already rebuilt it; that body is kept,
+                // so each marker adds its own movement.
+                if (bodyProxy != null)
+                {
+                    var b = (WindowObject) body.UserData;
+                    m_world.RemoveBody(body);
+                    b.Remove();
+                    body = CreateObject(bodyProxy,
+                                        m_simulationScale/m_fieldScale,
+                                        BodyType.Kinematic);
+                }
 
                 
                 var type = MovingObject.MovementType.None;

@@ -212,6 +212,7 @@ namespace Fluids.BusinessLogic.Screens
 			{
 				m_heartIcon.Sprite.FadeIn(time);
 				m_heartLabel.Sprite.FadeIn(time);
+				m_heartTimeLabel.Sprite.FadeIn(time);
 			}
 
 			if (m_timeLabel != null)

@@ -25,7 +25,7 @@ namespace Fluids.BusinessLogic.Screens
 			// The background is anchored at the bottom centre of the canvas.
 			m_back = new WindowObject(this, controller.CreateSprite(m_backSpriteImage, new Vector2(Sprite.Size.X / 2, Sprite.Size.Y)));
 			m_back.Sprite.PivotShift = new Vector2(0.5f, 1f);
-			m_back.Scale = m_back.Sprite.Size.X / Sprite.Size.X;
+			m_back.Scale = Sprite.Size.X / m_back.Sprite.Size.X;
 			AddChild(m_back);
 
 			// This screen shows only the crystal counter.
@@ -118,6 +118,11 @@ namespace Fluids.BusinessLogic.Screens
 			// The highest index with a history entry. Every level up to one past it is open,
 			// including gaps below it.
 			int lastCompleted = -1;
+			for (int t = 0; t < levels.Count && t < maxLevels; t++)
+			{
+				if (m_parent.Player.GetLevelHistory(thisStage.ID, levels[t].ID) != null)
+					lastCompleted = t;
+			}
 			for (int t = 0; t < levels.Count && t < maxLevels; t++)
 			{
 				int completedResult = 0;

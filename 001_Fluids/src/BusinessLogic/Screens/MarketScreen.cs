@@ -40,8 +40,8 @@ namespace Fluids.BusinessLogic.Screens
           Scale = controller.ScreenHeight / 800.0f;
         }
         // Vertical offset centres the scaled window in the height left after both paddings,
-        // measured from the top edge.
-        Position = new Vector2((controller.ScreenWidth - Sprite.Size.X * Scale) / 2, (controller.ScreenHeight - controller.BottomPadding - controller.TopPadding - Sprite.Size.Y * Scale) / 2);
+        // below the top padding.
+        Position = new Vector2((controller.ScreenWidth - Sprite.Size.X * Scale) / 2, controller.TopPadding + (controller.ScreenHeight - controller.BottomPadding - controller.TopPadding - Sprite.Size.Y * Scale) / 2);
 
         WindowObject back = new WindowObject(this, controller.CreateSprite("window_back", new Vector2(0, 0)));
         back.Scale = 1.5f;

@@ -43,9 +43,9 @@ namespace Fluids.BusinessLogic.Screens
 			}
 			// The target position centres the window horizontally. Vertically it centres within
 			// the screen height minus the top and bottom padding.
-			Vector2 a = new Vector2((base.Controller.ScreenWidth - base.Sprite.Size.X * base.Scale) / 2f, (base.Controller.ScreenHeight - base.Controller.BottomPadding - base.Controller.TopPadding - base.Sprite.Size.Y * base.Scale) / 2f);
+			Vector2 a = new Vector2((base.Controller.ScreenWidth - base.Sprite.Size.X * base.Scale) / 2f, base.Controller.TopPadding + (base.Controller.ScreenHeight - base.Controller.BottomPadding - base.Controller.TopPadding - base.Sprite.Size.Y * base.Scale) / 2f);
 			// The window starts above the top edge and slides down to the target position.
-			base.Position = new Vector2(a.X, -base.Sprite.Size.Y / base.Scale);
+			base.Position = new Vector2(a.X, -base.Sprite.Size.Y * base.Scale);
 			base.Move(a, base.AppearDuration, null);
 			string text = null;
 			string text2 = null;

@@ -37,10 +37,10 @@ namespace Fluids.BusinessLogic.Screens
         {
             //back
             m_back = new WindowObject(this, controller.CreateSprite("stages_back",new Vector2(Sprite.Size.X/2, Sprite.Size.Y/2)));
-            // The background's scale is the ratio of its width to the screen sprite's width. The
-            // next line centres the scaled image: x = screenWidth/2 - scale*backWidth/2, and the
-            // same for y.
-            m_back.Scale = m_back.Sprite.Size.X / Sprite.Size.X;
+            // The background's scale is the ratio of the screen sprite's width to its width, so it
+            // fits the screen's width. The next line centres the scaled image: x = screenWidth/2 -
+            // scale*backWidth/2, and the same for y.
+            m_back.Scale = Sprite.Size.X / m_back.Sprite.Size.X;
             m_back.Position = new Vector2(Sprite.Size.X / 2 - m_back.Scale * m_back.Sprite.Size.X / 2, Sprite.Size.Y / 2 - m_back.Scale * m_back.Sprite.Size.Y / 2);
             AddChild(m_back);
 
