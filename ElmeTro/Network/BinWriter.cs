@@ -46,7 +46,7 @@ namespace ElmeTro.Network
             if (length > m_data.Length)
             {
                 byte[] oldData = m_data;
-                m_data = BufferPool.Instance.AquireBuffer((length + 12288));
+                m_data = BufferPool.Instance.AquireBuffer(length + 12288);
                 LogConsole.WriteLine(LogLevel.Debug, "Expanding buffer {0} to {1}, position {2}", oldData.Length, m_data.Length, m_position);
                 Buffer.BlockCopy(oldData, 0, m_data, 0, m_position);
                 BufferPool.Instance.ReleaseBuffer(oldData);
@@ -116,8 +116,8 @@ namespace ElmeTro.Network
         {
             if (value.Length > 0)
             {
-                byte[] returnData = Encoding.UTF8.GetBytes(value);
-                Write(returnData);
+                byte[] bytes = Encoding.UTF8.GetBytes(value);
+                Write(bytes);
             }
             Write((byte)0);
         }
@@ -139,9 +139,9 @@ namespace ElmeTro.Network
         {
             if (value.Length > 0)
             {
-                byte[] returnData = Encoding.UTF8.GetBytes(value);
-                Write(returnData.Length + 1);
-                Write(returnData);
+                byte[] bytes = Encoding.UTF8.GetBytes(value);
+                Write(bytes.Length + 1);
+                Write(bytes);
                 Write((byte)0);
             }
             else

@@ -239,7 +239,7 @@ namespace ElmeTro.Network
                 SocketError errCode;
                 Socket.BeginSend(buffers, SocketFlags.None, out errCode, new AsyncCallback(OnSend), buffers);
 
-                if (errCode != 0 && errCode != SocketError.IOPending)
+                if (errCode != SocketError.Success && errCode != SocketError.IOPending)
                     throw new SocketException((int)errCode);
             }
             catch (Exception e)
