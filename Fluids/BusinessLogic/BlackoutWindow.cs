@@ -12,17 +12,17 @@ namespace Fluids.BusinessLogic
         public int AppearDuration { get { return 300; } }
 
         private float m_blackoutValue;
-        private float m_blackoutVector;
+        private float m_blackoutRate;
         private int m_blackoutTimeLeft;
         private long m_lastUpdate;
         private bool m_removing;
 
-        public BlackoutWindow(IWindowController controller, SpriteBase sprite, WindowFlags flags, float blackoutValue = 0.75f, int blackOutTime = 150)
+        public BlackoutWindow(IWindowController controller, SpriteBase sprite, WindowFlags flags, float blackoutValue = 0.75f, int blackoutTime = 150)
             : base(controller, sprite, flags)
         {
             // Only foreground windows fade the backdrop in.
             if ((Flags & WindowFlags.Foreground) != 0)
-                Blackout(blackoutValue, blackOutTime);
+                Blackout(blackoutValue, blackoutTime);
             m_lastUpdate = GameTime.Now;
         }
 
@@ -60,7 +60,7 @@ namespace Fluids.BusinessLogic
         protected void Blackout(float target, int time)
         {
             // The rate is per millisecond. Fading from 0 to 0.75 over 150 ms gives 0.005/ms.
-            m_blackoutVector = (target - m_blackoutValue) / time;
+            m_blackoutRate = (target - m_blackoutValue) / time;
             m_blackoutTimeLeft = time;
         }
 
@@ -78,14 +78,14 @@ namespace Fluids.BusinessLogic
             #region blackout
             if (m_blackoutTimeLeft > 0)
             {
-                var t = (int) (GameTime.Now - m_lastUpdate);
+                var elapsed = (int) (GameTime.Now - m_lastUpdate);
                 // The last step is clamped so the value lands on the target without overshooting.
-                if (t > m_blackoutTimeLeft)
-                    t = m_blackoutTimeLeft;
+                if (elapsed > m_blackoutTimeLeft)
+                    elapsed = m_blackoutTimeLeft;
 
-                m_blackoutTimeLeft -= t;
+                m_blackoutTimeLeft -= elapsed;
 
-                m_blackoutValue += m_blackoutVector*t;
+                m_blackoutValue += m_blackoutRate*elapsed;
             }
             m_lastUpdate = GameTime.Now;
             #endregion

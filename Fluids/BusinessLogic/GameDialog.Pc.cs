@@ -27,28 +27,28 @@ namespace Fluids.BusinessLogic
             var s = Controller.ButtonScale / Scale;
 
             var font = Controller.GetFont("main_light");
-            const int titleColor = 0x092929;
+            const int questionColor = 0x092929;
             const int textColor = 0x291919;
-            const int header = 0x291919;
+            const int titleColor = 0x291919;
 
             var titleElement = new LabelObject(this, Controller, font, title, LabelAlign.Center, LabelAlign.Left);
             titleElement.Scale = 1.25f;
             titleElement.Position = AlignPosition((Sprite.Size.X / 2), 175);
-            titleElement.Color = header;
+            titleElement.Color = titleColor;
             AddChild(titleElement);
 
             // Empty lines are dropped. Each remaining line is placed 65 units below the previous
             // one, starting at 290.
             var texts = text.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
 
-            var ax = 190f;
+            var left = 190f;
             // With an image, text starts 155 further right, at x 345, and the image fills the gap
             // from 180 to 335.
-            var ax2 = string.IsNullOrEmpty(image) ? ax : ax + 155;
+            var textLeft = string.IsNullOrEmpty(image) ? left : left + 155;
             if (!string.IsNullOrEmpty(image))
             {
-                var imageBack = new WindowObject(this, controller.CreateSprite(image, new Vector2(ax - 10, 280)));
-                imageBack.Scale = (ax2 - ax) / imageBack.Sprite.Size.X;
+                var imageBack = new WindowObject(this, controller.CreateSprite(image, new Vector2(left - 10, 280)));
+                imageBack.Scale = (textLeft - left) / imageBack.Sprite.Size.X;
 
                 AddChild(imageBack);
             }
@@ -57,7 +57,7 @@ namespace Fluids.BusinessLogic
             {
                 var textElement = new LabelObject(this, Controller, font, texts[c], LabelAlign.Left, LabelAlign.Left);
                 textElement.Scale = 0.9f;
-                textElement.Position = AlignPosition(ax2, 290 + c * 65);
+                textElement.Position = AlignPosition(textLeft, 290 + c * 65);
                 textElement.Color = textColor;
                 AddChild(textElement);
             }
@@ -70,7 +70,7 @@ namespace Fluids.BusinessLogic
                     var textElement = new LabelObject(this, Controller, font, texts[c], LabelAlign.Center, LabelAlign.Left);
                     textElement.Scale = 0.9f;
                     textElement.Position = AlignPosition(540, 600 + c * 30);
-                    textElement.Color = titleColor;
+                    textElement.Color = questionColor;
                     AddChild(textElement);
                 }
             }

@@ -29,7 +29,7 @@ namespace Fluids.BusinessLogic.Screens
 		/// Tutorial dialogs pass 1 instead of 150 to the base window, while every other type passes
 		/// 150.
 		/// </summary>
-		public PauseDialog(GameController controller, PlayerBase player, PauseDialog.PauseType type, int prevScore, string turorialId, GameScreen parent) : base(controller, new DummySprite(new Vector2(0f, 0f), new Vector2(1627f, 1344f)), WindowFlags.NoTouch, 0.75f, (type != PauseDialog.PauseType.Tutorial) ? 150 : 1)
+		public PauseDialog(GameController controller, PlayerBase player, PauseDialog.PauseType type, int prevScore, string tutorialId, GameScreen parent) : base(controller, new DummySprite(new Vector2(0f, 0f), new Vector2(1627f, 1344f)), WindowFlags.NoTouch, 0.75f, (type != PauseDialog.PauseType.Tutorial) ? 150 : 1)
 		{
 			this.m_gameScreen = parent;
 			this.m_player = player;
@@ -43,30 +43,30 @@ namespace Fluids.BusinessLogic.Screens
 			}
 			// The target position centres the window horizontally. Vertically it centres within
 			// the screen height minus the top and bottom padding.
-			Vector2 a = new Vector2((base.Controller.ScreenWidth - base.Sprite.Size.X * base.Scale) / 2f, base.Controller.TopPadding + (base.Controller.ScreenHeight - base.Controller.BottomPadding - base.Controller.TopPadding - base.Sprite.Size.Y * base.Scale) / 2f);
+			Vector2 targetPosition = new Vector2((base.Controller.ScreenWidth - base.Sprite.Size.X * base.Scale) / 2f, base.Controller.TopPadding + (base.Controller.ScreenHeight - base.Controller.BottomPadding - base.Controller.TopPadding - base.Sprite.Size.Y * base.Scale) / 2f);
 			// The window starts above the top edge and slides down to the target position.
-			base.Position = new Vector2(a.X, -base.Sprite.Size.Y * base.Scale);
-			base.Move(a, base.AppearDuration, null);
-			string text = null;
-			string text2 = null;
-			int color = 3941399;
+			base.Position = new Vector2(targetPosition.X, -base.Sprite.Size.Y * base.Scale);
+			base.Move(targetPosition, base.AppearDuration, null);
+			string headerSprite = null;
+			string titleSprite = null;
+			int textColor = 0x3C2417;
 			switch (type)
 			{
 			case PauseDialog.PauseType.Tutorial:
-				text = "window_top_green";
-				text2 = "title_ready";
+				headerSprite = "window_top_green";
+				titleSprite = "title_ready";
 				break;
 			case PauseDialog.PauseType.Pause:
-				text = "window_top_cyan";
-				text2 = "title_pause";
+				headerSprite = "window_top_cyan";
+				titleSprite = "title_pause";
 				break;
 			case PauseDialog.PauseType.Completed:
-				text = "window_top_red";
-				text2 = "title_victory";
+				headerSprite = "window_top_red";
+				titleSprite = "title_victory";
 				break;
 			case PauseDialog.PauseType.Failed:
-				text = "window_top_black";
-				text2 = "title_failed";
+				headerSprite = "window_top_black";
+				titleSprite = "title_failed";
 				break;
 			// An unknown type only logs a message. No header or title sprite is added, because
 			// both stay null and the checks below skip them.
@@ -74,86 +74,86 @@ namespace Fluids.BusinessLogic.Screens
 				Console.WriteLine("Unknown pause dialog type: " + type);
 				break;
 			}
-			WindowObject child = new WindowObject(this, controller.CreateSprite("window_back", new Vector2(0f, 0f)))
+			WindowObject background = new WindowObject(this, controller.CreateSprite("window_back", new Vector2(0f, 0f)))
 			{
 				Scale = 1.5f
 			};
-			base.AddChild(child);
-			WindowObject child2 = new WindowObject(this, controller.CreateSprite("window_top_separate", new Vector2(0f, 0f)));
-			base.AddChild(child2);
-			// num is a layout multiplier fixed at 1. Every hard-coded offset is multiplied by it,
-			// so changing it rescales the layout.
-			float num = 1f;
-			if (text != null)
+			base.AddChild(background);
+			WindowObject topSeparator = new WindowObject(this, controller.CreateSprite("window_top_separate", new Vector2(0f, 0f)));
+			base.AddChild(topSeparator);
+			// layoutScale is a layout multiplier fixed at 1. Every hard-coded offset is multiplied
+			// by it, so changing it rescales the layout.
+			float layoutScale = 1f;
+			if (headerSprite != null)
 			{
-				WindowObject windowObject = new WindowObject(this, controller.CreateSprite(text, new Vector2(base.Sprite.Size.X / 2f, 23f * num)));
-				windowObject.Sprite.PivotShift = new Vector2(0.5f, 0.0f);
-				base.AddChild(windowObject);
+				WindowObject header = new WindowObject(this, controller.CreateSprite(headerSprite, new Vector2(base.Sprite.Size.X / 2f, 23f * layoutScale)));
+				header.Sprite.PivotShift = new Vector2(0.5f, 0.0f);
+				base.AddChild(header);
 			}
-			if (text2 != null)
+			if (titleSprite != null)
 			{
-				WindowObject windowObject2 = new WindowObject(this, controller.CreateSprite(text2, new Vector2(base.Sprite.Size.X / 2f, 90f * num)));
-				windowObject2.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-				base.AddChild(windowObject2);
+				WindowObject title = new WindowObject(this, controller.CreateSprite(titleSprite, new Vector2(base.Sprite.Size.X / 2f, 90f * layoutScale)));
+				title.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+				base.AddChild(title);
 			}
-			ButtonObject buttonObject = new ButtonObject(this, controller.CreateSprite("window_close", base.AlignPosition(base.Sprite.Size.X - 75f * num, 115f * num)))
+			ButtonObject closeButton = new ButtonObject(this, controller.CreateSprite("window_close", base.AlignPosition(base.Sprite.Size.X - 75f * layoutScale, 115f * layoutScale)))
 			{
 				Sprite = 
 				{
 					PivotShift = new Vector2(0.5f, 0.5f)
 				},
-				Scale = num
+				Scale = layoutScale
 			};
-			buttonObject.OnPress += new Action<ButtonObject>(this.HandleBackPress);
-			base.AddChild(buttonObject);
-			Font font = ((IGameUI)base.Controller).GetFont("main_light");
+			closeButton.OnPress += new Action<ButtonObject>(this.HandleBackPress);
+			base.AddChild(closeButton);
+			Font font = base.Controller.GetFont("main_light");
 			if (type == PauseDialog.PauseType.Pause)
 			{
-				ButtonObject buttonObject2 = new NativeButtonObject(this, base.Controller, base.AlignPosition(560f * num, 370f * num), new Vector2(220f, 220f), "home_button")
+				ButtonObject homeButton = new NativeButtonObject(this, base.Controller, base.AlignPosition(560f * layoutScale, 370f * layoutScale), new Vector2(220f, 220f), "home_button")
 				{
 					Sprite = 
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					},
-					Scale = num
+					Scale = layoutScale
 				};
-				buttonObject2.OnPress += new Action<ButtonObject>(this.HandleHomePress);
-				buttonObject2.IsFocusable = true;
-				base.AddChild(buttonObject2);
-				LabelObject label = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Home"), LabelAlign.Middle, LabelAlign.Start)
+				homeButton.OnPress += new Action<ButtonObject>(this.HandleHomePress);
+				homeButton.IsFocusable = true;
+				base.AddChild(homeButton);
+				LabelObject homeLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Home"), LabelAlign.Middle, LabelAlign.Start)
 				{
 					Scale = 1f,
-					Position = base.AlignPosition(560f * num, 490f * num),
-					Color = color
+					Position = base.AlignPosition(560f * layoutScale, 490f * layoutScale),
+					Color = textColor
 				};
-				base.AddChild(label);
-				ButtonObject buttonObject3 = new NativeButtonObject(this, base.Controller, base.AlignPosition(1050f * num, 370f * num), new Vector2(220f, 220f), "restart_button")
+				base.AddChild(homeLabel);
+				ButtonObject restartButton = new NativeButtonObject(this, base.Controller, base.AlignPosition(1050f * layoutScale, 370f * layoutScale), new Vector2(220f, 220f), "restart_button")
 				{
 					Sprite = 
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					},
-					Scale = num
+					Scale = layoutScale
 				};
-				buttonObject3.OnPress += new Action<ButtonObject>(this.HandleRestartPress);
-				buttonObject3.IsFocusable = true;
-				base.AddChild(buttonObject3);
-				LabelObject label2 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Restart"), LabelAlign.Middle, LabelAlign.Start)
+				restartButton.OnPress += new Action<ButtonObject>(this.HandleRestartPress);
+				restartButton.IsFocusable = true;
+				base.AddChild(restartButton);
+				LabelObject restartLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Restart"), LabelAlign.Middle, LabelAlign.Start)
 				{
 					Scale = 1f,
-					Position = base.AlignPosition(1050f * num, 490f * num),
-					Color = color
+					Position = base.AlignPosition(1050f * layoutScale, 490f * layoutScale),
+					Color = textColor
 				};
-				base.AddChild(label2);
-				WindowObject child3 = new WindowObject(this, controller.CreateSprite("border", base.AlignPosition(base.Sprite.Size.X / 2f, 600f * num)))
+				base.AddChild(restartLabel);
+				WindowObject upperBorder = new WindowObject(this, controller.CreateSprite("border", base.AlignPosition(base.Sprite.Size.X / 2f, 600f * layoutScale)))
 				{
 					Sprite = 
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					}
 				};
-				base.AddChild(child3);
-				this.m_soundEnabledButton = new ButtonObject(this, controller.CreateSprite("music_button", base.AlignPosition(560f * num, 760f * num)))
+				base.AddChild(upperBorder);
+				this.m_soundEnabledButton = new ButtonObject(this, controller.CreateSprite("music_button", base.AlignPosition(560f * layoutScale, 760f * layoutScale)))
 				{
 					// The sound button state comes from the player's "volatile_sound" entry and
 					// defaults to on when the key is absent. The stored value must be a bool, or
@@ -163,12 +163,12 @@ namespace Fluids.BusinessLogic.Screens
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					},
-					Scale = num
+					Scale = layoutScale
 				};
 				this.m_soundEnabledButton.OnPress += new Action<ButtonObject>(this.HandleSoundPress);
 				this.m_soundEnabledButton.IsFocusable = true;
 				base.AddChild(this.m_soundEnabledButton);
-				this.m_soundDisabledButton = new ButtonObject(this, controller.CreateSprite("music_button_disabled", base.AlignPosition(560f * num, 760f * num)))
+				this.m_soundDisabledButton = new ButtonObject(this, controller.CreateSprite("music_button_disabled", base.AlignPosition(560f * layoutScale, 760f * layoutScale)))
 				{
 					// Only one of the two sound buttons is visible at a time. HandleSoundPress
 					// keeps that pairing.
@@ -177,164 +177,164 @@ namespace Fluids.BusinessLogic.Screens
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					},
-					Scale = num
+					Scale = layoutScale
 				};
 				this.m_soundDisabledButton.OnPress += new Action<ButtonObject>(this.HandleSoundPress);
 				this.m_soundDisabledButton.IsFocusable = true;
 				base.AddChild(this.m_soundDisabledButton);
-				LabelObject label3 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Sound"), LabelAlign.Middle, LabelAlign.Start)
+				LabelObject soundLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Sound"), LabelAlign.Middle, LabelAlign.Start)
 				{
 					Scale = 1f,
-					Position = base.AlignPosition(560f * num, 880f * num),
-					Color = color
+					Position = base.AlignPosition(560f * layoutScale, 880f * layoutScale),
+					Color = textColor
 				};
-				base.AddChild(label3);
-				ButtonObject buttonObject4 = new NativeButtonObject(this, controller, base.AlignPosition(1050f * num, 760f * num), new Vector2(220f, 220f), "resume_button")
+				base.AddChild(soundLabel);
+				ButtonObject resumeButton = new NativeButtonObject(this, controller, base.AlignPosition(1050f * layoutScale, 760f * layoutScale), new Vector2(220f, 220f), "resume_button")
 				{
 					Sprite = 
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					},
-					Scale = num
+					Scale = layoutScale
 				};
-				buttonObject4.OnPress += new Action<ButtonObject>(this.HandleResumePress);
-				buttonObject4.IsFocusable = true;
-				base.AddChild(buttonObject4);
-				LabelObject label4 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Resume"), LabelAlign.Middle, LabelAlign.Start)
+				resumeButton.OnPress += new Action<ButtonObject>(this.HandleResumePress);
+				resumeButton.IsFocusable = true;
+				base.AddChild(resumeButton);
+				LabelObject resumeLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Resume"), LabelAlign.Middle, LabelAlign.Start)
 				{
 					Scale = 1f,
-					Position = base.AlignPosition(1050f * num, 880f * num),
-					Color = color
+					Position = base.AlignPosition(1050f * layoutScale, 880f * layoutScale),
+					Color = textColor
 				};
-				base.AddChild(label4);
-				WindowObject child4 = new WindowObject(this, controller.CreateSprite("border", base.AlignPosition(base.Sprite.Size.X / 2f, 990f * num)))
+				base.AddChild(resumeLabel);
+				WindowObject lowerBorder = new WindowObject(this, controller.CreateSprite("border", base.AlignPosition(base.Sprite.Size.X / 2f, 990f * layoutScale)))
 				{
 					Sprite = 
 					{
 						PivotShift = new Vector2(0.5f, 0.5f)
 					}
 				};
-				base.AddChild(child4);
+				base.AddChild(lowerBorder);
 				// Skip is offered while paused only when the player has no history for this level.
 				LevelHistory levelHistory = this.m_player.GetLevelHistory(this.m_gameScreen.Game.StageId, this.m_gameScreen.Game.LevelId);
 				if (levelHistory == null)
 				{
-					ButtonObject buttonObject5 = new NativeButtonObject(this, controller, base.AlignPosition(800f * num, 1140f * num), new Vector2(400f, 220f), "skip_level_button")
+					ButtonObject skipButton = new NativeButtonObject(this, controller, base.AlignPosition(800f * layoutScale, 1140f * layoutScale), new Vector2(400f, 220f), "skip_level_button")
 					{
 						Sprite = 
 						{
 							PivotShift = new Vector2(0.5f, 0.5f)
 						},
-						Scale = num
+						Scale = layoutScale
 					};
-					buttonObject5.IsFocusable = true;
-					buttonObject5.OnPress += new Action<ButtonObject>(this.HandleSkipPress);
-					base.AddChild(buttonObject5);
-					LabelObject label5 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Skip"), LabelAlign.Middle, LabelAlign.Start)
+					skipButton.IsFocusable = true;
+					skipButton.OnPress += new Action<ButtonObject>(this.HandleSkipPress);
+					base.AddChild(skipButton);
+					LabelObject skipLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Skip"), LabelAlign.Middle, LabelAlign.Start)
 					{
 						Scale = 1f,
-						Position = base.AlignPosition(800f * num, 1240f * num),
-						Color = color
+						Position = base.AlignPosition(800f * layoutScale, 1240f * layoutScale),
+						Color = textColor
 					};
-					base.AddChild(label5);
+					base.AddChild(skipLabel);
 				}
 			}
 			if (type == PauseDialog.PauseType.Completed || type == PauseDialog.PauseType.Failed || type == PauseDialog.PauseType.Tutorial)
 			{
 				// The tutorial places its picture 100 units lower than the result screens, which
 				// leaves room for the hint lines starting at 240.
-				WindowObject windowObject3 = new WindowObject(this, controller.CreateSprite("back_drawing", base.AlignPosition(250f * num, (float)((type == PauseDialog.PauseType.Tutorial) ? 350 : 250) * num)))
+				WindowObject backDrawing = new WindowObject(this, controller.CreateSprite("back_drawing", base.AlignPosition(250f * layoutScale, ((type == PauseDialog.PauseType.Tutorial) ? 350 : 250) * layoutScale)))
 				{
-					Scale = num * 0.85f
+					Scale = layoutScale * 0.85f
 				};
-				base.AddChild(windowObject3);
-				int num2 = (int)(480f * num);
+				base.AddChild(backDrawing);
+				int rowY = (int)(480f * layoutScale);
 				for (int i = 0; i < parent.Targets.Count; i++)
 				{
 					// Targets with an empty key are skipped and take up no row. The shown number
 					// still comes from the list index, so numbering can have gaps.
 					if (!string.IsNullOrEmpty(parent.Targets[i].First))
 					{
-						WindowObject windowObject4 = new WindowObject(this, controller.CreateSprite("border_task", base.AlignPosition(1050f * num, (float)num2)))
+						WindowObject taskBorder = new WindowObject(this, controller.CreateSprite("border_task", base.AlignPosition(1050f * layoutScale, rowY)))
 						{
 							Sprite = 
 							{
 								PivotShift = new Vector2(0.5f, 0.5f)
 							},
-							Scale = num * 0.85f
+							Scale = layoutScale * 0.85f
 						};
-						base.AddChild(windowObject4);
-						WindowObject windowObject5 = new WindowObject(this, ((IGameUI)base.Controller).CreateSprite("indicator_" + parent.Targets[i].First, base.AlignPosition(1100f * num, (float)num2)))
+						base.AddChild(taskBorder);
+						WindowObject targetIndicator = new WindowObject(this, base.Controller.CreateSprite("indicator_" + parent.Targets[i].First, base.AlignPosition(1100f * layoutScale, rowY)))
 						{
 							Sprite = 
 							{
 								PivotShift = new Vector2(0.5f, 0.5f)
 							}
 						};
-						base.AddChild(windowObject5);
-						LabelObject label6 = new LabelObject(this, base.Controller, font, (i + 1).ToString() + ".  " + parent.Targets[i].Third + " x", LabelAlign.Start, LabelAlign.Middle)
+						base.AddChild(targetIndicator);
+						LabelObject targetLabel = new LabelObject(this, base.Controller, font, (i + 1).ToString() + ".  " + parent.Targets[i].Third + " x", LabelAlign.Start, LabelAlign.Middle)
 						{
 							Scale = 1f,
-							Position = base.AlignPosition(960f * num, (float)num2 + 5f * num),
-							Color = color
+							Position = base.AlignPosition(960f * layoutScale, rowY + 5f * layoutScale),
+							Color = textColor
 						};
-						base.AddChild(label6);
+						base.AddChild(targetLabel);
 						// Tutorial dialogs appear before play, so no met or missed marks are
 						// shown.
 						if (type != PauseDialog.PauseType.Tutorial)
 						{
-							bool flag = parent.IsSuccess(parent.Targets[i].First);
-							WindowObject windowObject6 = new WindowObject(this, ((IGameUI)base.Controller).CreateSprite(flag ? "indicator_yes" : "indicator_no", base.AlignPosition(930f * num, (float)num2 + 5f * num)))
+							bool success = parent.IsSuccess(parent.Targets[i].First);
+							WindowObject successIndicator = new WindowObject(this, base.Controller.CreateSprite(success ? "indicator_yes" : "indicator_no", base.AlignPosition(930f * layoutScale, rowY + 5f * layoutScale)))
 							{
-								Scale = num * 0.85f,
+								Scale = layoutScale * 0.85f,
 								Sprite = 
 								{
 									PivotShift = new Vector2(0.5f, 0.5f)
 								}
 							};
-							base.AddChild(windowObject6);
+							base.AddChild(successIndicator);
 						}
 						// The row step is truncated to int, so with a scale of 1 the rows sit at
 						// 480, 595, 710 and so on.
-						num2 += (int)(115f * num);
+						rowY += (int)(115f * layoutScale);
 					}
 				}
 				if (type == PauseDialog.PauseType.Completed)
 				{
-					string text4 = parent.AppController.ResourceLoader.GetString("Time") + MathHelper.FormatShortTime(player.SessionScore);
+					string timeText = parent.AppController.ResourceLoader.GetString("Time") + MathHelper.FormatShortTime(player.SessionScore);
 					// A lower score counts as better because the score is a finishing time. A
 					// prevScore of 0 never passes this test, so a first completion is not marked
 					// as a best time.
 					if (player.SessionScore < prevScore)
 					{
-						text4 += parent.AppController.ResourceLoader.GetString("Highscore");
+						timeText += parent.AppController.ResourceLoader.GetString("Highscore");
 					}
-					LabelObject label7 = new LabelObject(this, base.Controller, font, text4, LabelAlign.Middle, LabelAlign.Start)
+					LabelObject timeLabel = new LabelObject(this, base.Controller, font, timeText, LabelAlign.Middle, LabelAlign.Start)
 					{
 						Scale = 1f,
-						Position = base.AlignPosition(base.Sprite.Size.X / 2f, 240f * num),
-						Color = color
+						Position = base.AlignPosition(base.Sprite.Size.X / 2f, 240f * layoutScale),
+						Color = textColor
 					};
-					base.AddChild(label7);
-					ButtonObject buttonObject6 = new NativeButtonObject(this, controller, base.AlignPosition(800f * num, 1120f * num), new Vector2(220f, 220f), "next_button")
+					base.AddChild(timeLabel);
+					ButtonObject nextButton = new NativeButtonObject(this, controller, base.AlignPosition(800f * layoutScale, 1120f * layoutScale), new Vector2(220f, 220f), "next_button")
 					{
 						Sprite = 
 						{
 							PivotShift = new Vector2(0.5f, 0.5f)
 						},
-						Scale = num
+						Scale = layoutScale
 					};
-					buttonObject6.OnPress += new Action<ButtonObject>(this.HandleNextPress);
-					buttonObject6.IsFocusable = true;
-					base.AddChild(buttonObject6);
-					LabelObject label8 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Next"), LabelAlign.Middle, LabelAlign.Start)
+					nextButton.OnPress += new Action<ButtonObject>(this.HandleNextPress);
+					nextButton.IsFocusable = true;
+					base.AddChild(nextButton);
+					LabelObject nextLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Next"), LabelAlign.Middle, LabelAlign.Start)
 					{
 						Scale = 1f,
-						Position = base.AlignPosition(800f * num, 1240f * num),
-						Color = color
+						Position = base.AlignPosition(800f * layoutScale, 1240f * layoutScale),
+						Color = textColor
 					};
-					base.AddChild(label8);
-					string text5;
+					base.AddChild(nextLabel);
+					string gemsSprite;
 					// Results 0 to 2 map to their own sprite. Any other value, including a
 					// negative one, falls back to "gems_3".
 					switch (player.SessionResult)
@@ -342,18 +342,18 @@ namespace Fluids.BusinessLogic.Screens
 					case 0:
 					case 1:
 					case 2:
-						text5 = "gems_" + player.SessionResult;
+						gemsSprite = "gems_" + player.SessionResult;
 						break;
 					default:
-						text5 = "gems_3";
+						gemsSprite = "gems_3";
 						break;
 					}
-					WindowObject child5 = new WindowObject(this, ((IGameUI)base.Controller).CreateSprite(text5, base.AlignPosition(250f * num, 250f * num)))
+					WindowObject gems = new WindowObject(this, base.Controller.CreateSprite(gemsSprite, base.AlignPosition(250f * layoutScale, 250f * layoutScale)))
 					{
-						Scale = num * 0.85f
+						Scale = layoutScale * 0.85f
 					};
-					base.AddChild(child5);
-					int num3 = 0;
+					base.AddChild(gems);
+					int rewardCount = 0;
 					// One gem is granted only when the three-star time is reached for the first
 					// time. Either there was no earlier score, with 0 read as "no previous time",
 					// or the earlier best was slower than the threshold. Example: with a threshold
@@ -363,43 +363,43 @@ namespace Fluids.BusinessLogic.Screens
 					{
 						if (player.SessionScore <= parent.Game.Level.ThreeStarsScore)
 						{
-							num3++;
+							rewardCount++;
 						}
 					}
-					if (num3 > 0)
+					if (rewardCount > 0)
 					{
-						WindowObject windowObject7 = new WindowObject(this, ((IGameUI)base.Controller).CreateSprite("border_award", base.AlignPosition(1050f * num, 905f * num)))
+						WindowObject awardBorder = new WindowObject(this, base.Controller.CreateSprite("border_award", base.AlignPosition(1050f * layoutScale, 905f * layoutScale)))
 						{
 							Sprite = 
 							{
 								PivotShift = new Vector2(0.5f, 0.5f)
 							},
-							Scale = num * 0.85f
+							Scale = layoutScale * 0.85f
 						};
-						base.AddChild(windowObject7);
-						LabelObject label9 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Reward") + ": " + num3 + " x", LabelAlign.Middle, LabelAlign.Middle)
+						base.AddChild(awardBorder);
+						LabelObject rewardLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Reward") + ": " + rewardCount + " x", LabelAlign.Middle, LabelAlign.Middle)
 						{
 							Scale = 1f,
-							Position = base.AlignPosition(1020f * num, 910f * num),
-							Color = color
+							Position = base.AlignPosition(1020f * layoutScale, 910f * layoutScale),
+							Color = textColor
 						};
-						base.AddChild(label9);
-						WindowObject child6 = new WindowObject(this, ((IGameUI)base.Controller).CreateSprite("crystal", base.AlignPosition(1230f * num, 895f * num)))
+						base.AddChild(rewardLabel);
+						WindowObject crystal = new WindowObject(this, base.Controller.CreateSprite("crystal", base.AlignPosition(1230f * layoutScale, 895f * layoutScale)))
 						{
 							Sprite = 
 							{
 								PivotShift = new Vector2(0.5f, 0.5f)
 							},
-							Scale = num * 0.85f
+							Scale = layoutScale * 0.85f
 						};
-						base.AddChild(child6);
+						base.AddChild(crystal);
 					}
 				}
 				else if (type == PauseDialog.PauseType.Tutorial)
 				{
 					// An empty or unknown tutorial id falls back to the "default" tutorial. That
 					// template must exist, or Text is read from null.
-					Fluids.Content.TutorialTemplate tutorialTemplate = string.IsNullOrEmpty(turorialId) ? null : parent.AppController.ContentManager.GetTutorial(turorialId);
+					Fluids.Content.TutorialTemplate tutorialTemplate = string.IsNullOrEmpty(tutorialId) ? null : parent.AppController.ContentManager.GetTutorial(tutorialId);
 					if (tutorialTemplate == null)
 					{
 						tutorialTemplate = parent.AppController.ContentManager.GetTutorial("default");
@@ -407,100 +407,100 @@ namespace Fluids.BusinessLogic.Screens
 					// Tutorial text may hold the two-character sequence backslash-n instead of a
 					// real line break. Both forms are turned into separate labels, each placed 60
 					// units lower than the one before.
-					string[] array = tutorialTemplate.Text.Replace("\\n", "\n").Split(new char[]
+					string[] lines = tutorialTemplate.Text.Replace("\\n", "\n").Split(new char[]
 					{
 						'\n'
 					});
-					int num4 = (int)(240f * num);
-					for (int j = 0; j < array.Length; j++)
+					int lineY = (int)(240f * layoutScale);
+					for (int j = 0; j < lines.Length; j++)
 					{
-						LabelObject label10 = new LabelObject(this, base.Controller, font, array[j], LabelAlign.Middle, LabelAlign.Start)
+						LabelObject lineLabel = new LabelObject(this, base.Controller, font, lines[j], LabelAlign.Middle, LabelAlign.Start)
 						{
 							Scale = 1f,
-							Position = base.AlignPosition(base.Sprite.Size.X / 2f, (float)num4),
-							Color = color
+							Position = base.AlignPosition(base.Sprite.Size.X / 2f, lineY),
+							Color = textColor
 						};
-						base.AddChild(label10);
-						num4 += (int)(60f * num);
+						base.AddChild(lineLabel);
+						lineY += (int)(60f * layoutScale);
 					}
-					ButtonObject buttonObject7 = new NativeButtonObject(this, base.Controller, base.AlignPosition(780f * num, 1120f * num), new Vector2(220f, 220f), "resume_button")
+					ButtonObject playButton = new NativeButtonObject(this, base.Controller, base.AlignPosition(780f * layoutScale, 1120f * layoutScale), new Vector2(220f, 220f), "resume_button")
 					{
 						Sprite = 
 						{
 							PivotShift = new Vector2(0.5f, 0.5f)
 						},
-						Scale = num
+						Scale = layoutScale
 					};
-					buttonObject7.OnPress += new Action<ButtonObject>(this.HandleResumePress);
-					buttonObject7.IsFocusable = true;
-					base.AddChild(buttonObject7);
-					LabelObject label11 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Play"), LabelAlign.Middle, LabelAlign.Start)
+					playButton.OnPress += new Action<ButtonObject>(this.HandleResumePress);
+					playButton.IsFocusable = true;
+					base.AddChild(playButton);
+					LabelObject playLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Play"), LabelAlign.Middle, LabelAlign.Start)
 					{
 						Scale = 1f,
-						Position = base.AlignPosition(780f * num, 1240f * num),
-						Color = color
+						Position = base.AlignPosition(780f * layoutScale, 1240f * layoutScale),
+						Color = textColor
 					};
-					base.AddChild(label11);
+					base.AddChild(playLabel);
 				}
 				if (type == PauseDialog.PauseType.Completed || type == PauseDialog.PauseType.Failed)
 				{
-					ButtonObject buttonObject8 = new NativeButtonObject(this, base.Controller, base.AlignPosition(1170f * num, 1080f * num), new Vector2(220f, 220f), "restart_button")
+					ButtonObject restartButton = new NativeButtonObject(this, base.Controller, base.AlignPosition(1170f * layoutScale, 1080f * layoutScale), new Vector2(220f, 220f), "restart_button")
 					{
 						Sprite = 
 						{
 							PivotShift = new Vector2(0.5f, 0.5f)
 						},
-						Scale = num
+						Scale = layoutScale
 					};
-					buttonObject8.OnPress += new Action<ButtonObject>(this.HandleRestartPress);
-					buttonObject8.IsFocusable = true;
-					base.AddChild(buttonObject8);
-					LabelObject label12 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Restart"), LabelAlign.Middle, LabelAlign.Start)
+					restartButton.OnPress += new Action<ButtonObject>(this.HandleRestartPress);
+					restartButton.IsFocusable = true;
+					base.AddChild(restartButton);
+					LabelObject restartLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Restart"), LabelAlign.Middle, LabelAlign.Start)
 					{
 						Scale = 1f,
-						Position = base.AlignPosition(1170f * num, 1200f * num),
-						Color = color
+						Position = base.AlignPosition(1170f * layoutScale, 1200f * layoutScale),
+						Color = textColor
 					};
-					base.AddChild(label12);
+					base.AddChild(restartLabel);
 					if (type == PauseDialog.PauseType.Failed)
 					{
-						ButtonObject buttonObject9 = new NativeButtonObject(this, controller, base.AlignPosition(800f * num, 1140f * num), new Vector2(400f, 220f), "skip_level_button")
+						ButtonObject skipButton = new NativeButtonObject(this, controller, base.AlignPosition(800f * layoutScale, 1140f * layoutScale), new Vector2(400f, 220f), "skip_level_button")
 						{
 							Sprite = 
 							{
 								PivotShift = new Vector2(0.5f, 0.5f)
 							},
-							Scale = num
+							Scale = layoutScale
 						};
-						buttonObject9.OnPress += new Action<ButtonObject>(this.HandleSkipPress);
-						buttonObject9.IsFocusable = true;
-						base.AddChild(buttonObject9);
-						LabelObject label13 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Skip"), LabelAlign.Middle, LabelAlign.Start)
+						skipButton.OnPress += new Action<ButtonObject>(this.HandleSkipPress);
+						skipButton.IsFocusable = true;
+						base.AddChild(skipButton);
+						LabelObject skipLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Skip"), LabelAlign.Middle, LabelAlign.Start)
 						{
 							Scale = 1f,
-							Position = base.AlignPosition(800f * num, 1240f * num),
-							Color = color
+							Position = base.AlignPosition(800f * layoutScale, 1240f * layoutScale),
+							Color = textColor
 						};
-						base.AddChild(label13);
+						base.AddChild(skipLabel);
 					}
-					ButtonObject buttonObject10 = new NativeButtonObject(this, base.Controller, base.AlignPosition(430f * num, 1080f * num), new Vector2(220f, 220f), "home_button")
+					ButtonObject homeButton = new NativeButtonObject(this, base.Controller, base.AlignPosition(430f * layoutScale, 1080f * layoutScale), new Vector2(220f, 220f), "home_button")
 					{
 						Sprite = 
 						{
 							PivotShift = new Vector2(0.5f, 0.5f)
 						},
-						Scale = num
+						Scale = layoutScale
 					};
-					buttonObject10.OnPress += new Action<ButtonObject>(this.HandleHomePress);
-					buttonObject10.IsFocusable = true;
-					base.AddChild(buttonObject10);
-					LabelObject label14 = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Home"), LabelAlign.Middle, LabelAlign.Start)
+					homeButton.OnPress += new Action<ButtonObject>(this.HandleHomePress);
+					homeButton.IsFocusable = true;
+					base.AddChild(homeButton);
+					LabelObject homeLabel = new LabelObject(this, base.Controller, font, parent.AppController.ResourceLoader.GetString("Home"), LabelAlign.Middle, LabelAlign.Start)
 					{
 						Scale = 1f,
-						Position = base.AlignPosition(430f * num, 1200f * num),
-						Color = color
+						Position = base.AlignPosition(430f * layoutScale, 1200f * layoutScale),
+						Color = textColor
 					};
-					base.AddChild(label14);
+					base.AddChild(homeLabel);
 				}
 			}
 			// Focus moves to the first focusable child, so keyboard or gamepad input starts on a
@@ -509,7 +509,7 @@ namespace Fluids.BusinessLogic.Screens
 			base.FocusNext(true);
 		}
 
-		private void HandleBackPress(ButtonObject t)
+		private void HandleBackPress(ButtonObject sender)
 		{
 			// Closing a Pause or Tutorial dialog returns to play. Closing a Completed or Failed
 			// dialog leaves the level, because there is no play left to resume.
@@ -523,7 +523,7 @@ namespace Fluids.BusinessLogic.Screens
 			}
 		}
 
-		private void HandleSoundPress(ButtonObject t)
+		private void HandleSoundPress(ButtonObject sender)
 		{
 			GameSound.SoundEnabled = !GameSound.SoundEnabled;
 			GameSound.MusicEnabled = GameSound.SoundEnabled;
@@ -579,17 +579,17 @@ namespace Fluids.BusinessLogic.Screens
 
 		protected override void OnRemove()
 		{
-			base.Move(new Vector2((float)base.Controller.ScreenWidth, base.Position.Y), base.AppearDuration, null);
+			base.Move(new Vector2(base.Controller.ScreenWidth, base.Position.Y), base.AppearDuration, null);
 			this.m_gameScreen.OnResume();
 		}
 
 		public override bool Touch(float x, float y, bool press, bool unpress, int pointer)
 		{
-			bool result = base.Touch(x, y, press, unpress, pointer);
+			bool handled = base.Touch(x, y, press, unpress, pointer);
 			// Completed and Failed dialogs always report the touch as handled, so taps never reach
 			// the level underneath even when they miss every button. Pause and Tutorial report
 			// only what the base window handled.
-			return (this.m_type != PauseDialog.PauseType.Pause && this.m_type != PauseDialog.PauseType.Tutorial) || result;
+			return (this.m_type != PauseDialog.PauseType.Pause && this.m_type != PauseDialog.PauseType.Tutorial) || handled;
 		}
 	}
 }
