@@ -110,9 +110,9 @@ namespace Fluids.BusinessLogic.Screens
 			// Restores full visibility almost at once, so slide animations start from an opaque
 			// screen whatever faded it before.
 			Sprite.FadeIn(1);
-			foreach (var t in Children)
+			foreach (var child in Children)
 			{
-				t.Sprite.FadeIn(1);
+				child.Sprite.FadeIn(1);
 			}
 
 			// Input stays off until the animation has finished. An unknown animation enables it
@@ -144,9 +144,9 @@ namespace Fluids.BusinessLogic.Screens
 					Position = new Vector2(0, 0);
 					Sprite.FadeIn(AppearDuration);
 
-					foreach (var t in Children)
+					foreach (var child in Children)
 					{
-						t.Sprite.FadeIn(AppearDuration);
+						child.Sprite.FadeIn(AppearDuration);
 					}
 
 					// A fade has no move callback, so a timed action turns controls back on after
@@ -182,9 +182,9 @@ namespace Fluids.BusinessLogic.Screens
 					break;
 				case ScreenAnimation.Fade:
 					Sprite.Fade(AppearDuration);
-					foreach (var t in Children)
+					foreach (var child in Children)
 					{
-						t.Sprite.Fade(AppearDuration);
+						child.Sprite.Fade(AppearDuration);
 					}
 					// Standing still for the fade's duration, so that a new Appear (its Reset) cancels
 					// the removal.
@@ -312,47 +312,47 @@ namespace Fluids.BusinessLogic.Screens
 			}
 
 			// Larger screens get an extra margin of 30 scaled units from the edges.
-			float add = (base.Controller.IsSmallScreen ? 0 : 30) * UIScale;
+			float margin = (base.Controller.IsSmallScreen ? 0 : 30) * UIScale;
 
 			if ((elements & UIElements.Timer) != 0)
 			{
 				// The timer and energy counters use the same top-left positions.
-				m_timeIcon = new WindowObject(this, base.Controller.CreateSprite("counter_time", AlignPosition(ScreenStart + 240 * UIScale + add, 170 * UIScale + add)));
+				m_timeIcon = new WindowObject(this, base.Controller.CreateSprite("counter_time", AlignPosition(ScreenStart + 240 * UIScale + margin, 170 * UIScale + margin)));
 				m_timeIcon.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
                 m_timeIcon.Scale = UIScale;
 				AddChild(m_timeIcon);
 
 				m_timeLabel = new LabelObject(this, base.Controller, base.Controller.GetFont("main"), "10", LabelAlign.Left, LabelAlign.Center);
-				m_timeLabel.Position = AlignPosition(ScreenStart + 230 * UIScale + add, 130 * UIScale + add);
+				m_timeLabel.Position = AlignPosition(ScreenStart + 230 * UIScale + margin, 130 * UIScale + margin);
                 m_timeLabel.Scale = UIScale * 1.25f;
 				AddChild(m_timeLabel);
 
-				m_bestTimeIcon = new WindowObject(this, base.Controller.CreateSprite("stars", AlignPosition(ScreenStart + 240 * UIScale + add, 260 * UIScale + add)));
+				m_bestTimeIcon = new WindowObject(this, base.Controller.CreateSprite("stars", AlignPosition(ScreenStart + 240 * UIScale + margin, 260 * UIScale + margin)));
 				m_bestTimeIcon.Sprite.PivotShift = new Vector2(0.5f, 0.78f);
 				m_bestTimeIcon.Scale = UIScale * 0.85f;
 				m_bestTimeIcon.Sprite.ColorTint(0xB0B0B0);
 				AddChild(m_bestTimeIcon);
 
 				m_bestTimeLabel = new LabelObject(this, base.Controller, base.Controller.GetFont("main"), string.Empty, LabelAlign.Center, LabelAlign.Center);
-				m_bestTimeLabel.Position = AlignPosition(ScreenStart + 240 * UIScale + add, 260 * UIScale + add);
+				m_bestTimeLabel.Position = AlignPosition(ScreenStart + 240 * UIScale + margin, 260 * UIScale + margin);
 				m_bestTimeLabel.Scale = UIScale;
 				AddChild(m_bestTimeLabel);
 			}
 
 			if ((elements & UIElements.Energy) != 0)
 			{
-				m_heartIcon = new ButtonObject(this, base.Controller.CreateSprite("counter_life", AlignPosition(ScreenStart + 240 * UIScale + add, 170 * UIScale + add)));
+				m_heartIcon = new ButtonObject(this, base.Controller.CreateSprite("counter_life", AlignPosition(ScreenStart + 240 * UIScale + margin, 170 * UIScale + margin)));
 				m_heartIcon.OnPress += HandleHeartPress;
 				m_heartIcon.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
                 m_heartIcon.Scale = UIScale;
 				AddChild(m_heartIcon);
 				m_heartLabel = new LabelObject(this, base.Controller, base.Controller.GetFont("main"), "10", LabelAlign.Left, LabelAlign.Center);
-				m_heartLabel.Position = AlignPosition(ScreenStart + 240 * UIScale + add, 130 * UIScale + add);
+				m_heartLabel.Position = AlignPosition(ScreenStart + 240 * UIScale + margin, 130 * UIScale + margin);
                 m_heartLabel.Scale = UIScale * 1.5f;
 				AddChild(m_heartLabel);
 
 				m_heartTimeLabel = new LabelObject(this, base.Controller, base.Controller.GetFont("main"), string.Empty, LabelAlign.Center, LabelAlign.Center);
-				m_heartTimeLabel.Position = AlignPosition(ScreenStart + 240 * UIScale + add, 260 * UIScale + add);
+				m_heartTimeLabel.Position = AlignPosition(ScreenStart + 240 * UIScale + margin, 260 * UIScale + margin);
 				m_heartTimeLabel.Scale = UIScale;
 				AddChild(m_heartTimeLabel);
 			}
@@ -360,13 +360,13 @@ namespace Fluids.BusinessLogic.Screens
 			if ((elements & UIElements.Amulets) != 0)
 			{
 				// The crystal counter mirrors the left-side layout from the right edge.
-				m_amuletIcon = new ButtonObject(this, base.Controller.CreateSprite("counter_crystal", AlignPosition(ScreenEnd - 240 * UIScale - add, 170 * UIScale + add)));
+				m_amuletIcon = new ButtonObject(this, base.Controller.CreateSprite("counter_crystal", AlignPosition(ScreenEnd - 240 * UIScale - margin, 170 * UIScale + margin)));
 				m_amuletIcon.OnPress += HandleAmuletPress;
 				m_amuletIcon.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
                 m_amuletIcon.Scale = UIScale;
 				AddChild(m_amuletIcon);
 				m_amuletLabel = new LabelObject(this, base.Controller, base.Controller.GetFont("main"), "0", LabelAlign.Left, LabelAlign.Center);
-				m_amuletLabel.Position = AlignPosition(ScreenEnd - 210 * UIScale - add, 130 * UIScale + add);
+				m_amuletLabel.Position = AlignPosition(ScreenEnd - 210 * UIScale - margin, 130 * UIScale + margin);
                 m_amuletLabel.Scale = UIScale * 1.5f;
 				AddChild(m_amuletLabel);
 			}
@@ -448,7 +448,7 @@ namespace Fluids.BusinessLogic.Screens
 				{
 					m_heartLabel.Text = MathHelper.FormatNumber(m_player.Energy);
 					// At 10 or more energy the refill countdown is hidden.
-					if (m_player.Energy >= 10)
+					if (m_player.Energy >= PlayerBase.MaxEnergy)
 					{
 						m_heartTimeLabel.Text = string.Empty;
 					}

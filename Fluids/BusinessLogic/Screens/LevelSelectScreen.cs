@@ -43,12 +43,12 @@ namespace Fluids.BusinessLogic.Screens
 			set { m_selectedLevel = value; }
 		}
 
-		private void HandleBackPress(ButtonObject t)
+		private void HandleBackPress(ButtonObject button)
 		{
 			m_parent.SwitchScreen(this, ApplicationScreen.StageSelect, true);
 		}
 
-		private void HandleUpgradesPress(ButtonObject t)
+		private void HandleUpgradesPress(ButtonObject button)
 		{
 			m_parent.SwitchScreen(this, ApplicationScreen.Upgrades, false);
 		}
@@ -74,9 +74,9 @@ namespace Fluids.BusinessLogic.Screens
 		/// </summary>
 		private void InitLevels()
 		{
-			foreach (var t in m_elements)
+			foreach (var element in m_elements)
 			{
-				t.Remove();
+				element.Remove();
 			}
 			m_elements.Clear();
 
@@ -85,8 +85,8 @@ namespace Fluids.BusinessLogic.Screens
 				m_backButton.Remove();
 			}
 
-			float ADD = (base.Controller.IsSmallScreen ? 120 : 150) * UIScale;
-			m_backButton = new NativeButtonObject(this, Controller, AlignPosition(ScreenStart + ADD, ScreenBottom - ADD), new Vector2(220, 220), "map_button");
+			float buttonOffset = (base.Controller.IsSmallScreen ? 120 : 150) * UIScale;
+			m_backButton = new NativeButtonObject(this, Controller, AlignPosition(ScreenStart + buttonOffset, ScreenBottom - buttonOffset), new Vector2(220, 220), "map_button");
 			m_backButton.Scale = UIScale;
 			m_backButton.OnPress += HandleBackPress;
 			m_backButton.IsFocusable = true;
@@ -104,14 +104,14 @@ namespace Fluids.BusinessLogic.Screens
 			}
 
 			var levels = thisStage.Levels;
-			var unlockS = Path.GetFileNameWithoutExtension(thisStage.LevelIconLock);
-			var openS = Path.GetFileNameWithoutExtension(thisStage.LevelIcon);
+			var lockedSprite = Path.GetFileNameWithoutExtension(thisStage.LevelIconLock);
+			var openSprite = Path.GetFileNameWithoutExtension(thisStage.LevelIcon);
 			int rowLength = 3;
 			// Four rows of three match the four rows in s_levelPositions.
 			int maxLevels = 12;
 			float distance = 250 * UIScale;
-			float verticalDistance = 5 * UIScale;
-			float hor = 1050;
+			float columnGap = 5 * UIScale;
+			float originX = 1050;
 			float scale = UIScale;
 
 			var correction = new Vector2(-5, -25) * UIScale;
@@ -138,40 +138,40 @@ namespace Fluids.BusinessLogic.Screens
 
 				// For t = 4 with UIScale 1, row 1 and column 1 give (-125, -250) + (1050 + 255,
 				// Y/2) = (1180, Y/2 - 250).
-				Vector2 pos = s_levelPositions[t / rowLength] * distance + new Vector2(hor + (distance + verticalDistance) * (t % rowLength), Sprite.Size.Y / 2f);
+				Vector2 pos = s_levelPositions[t / rowLength] * distance + new Vector2(originX + (distance + columnGap) * (t % rowLength), Sprite.Size.Y / 2f);
 
 				if (t > lastCompleted + 1)
 				{
-					var wlvl = new WindowObject(this, Controller.CreateSprite(unlockS, pos));
-					wlvl.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-					wlvl.Scale = scale;
-					AddChild(wlvl);
-					m_elements.Add(wlvl);
+					var lockedLevel = new WindowObject(this, Controller.CreateSprite(lockedSprite, pos));
+					lockedLevel.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+					lockedLevel.Scale = scale;
+					AddChild(lockedLevel);
+					m_elements.Add(lockedLevel);
 				}
 				else
 				{
-					var wlvl = new NativeButtonObject(this, Controller, pos, new Vector2(233, 269), openS);
-					wlvl.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-					wlvl.Scale = scale;
-					wlvl.IsFocusable = true;
+					var levelButton = new NativeButtonObject(this, Controller, pos, new Vector2(233, 269), openSprite);
+					levelButton.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+					levelButton.Scale = scale;
+					levelButton.IsFocusable = true;
 
 					// Copied into a local because the lambda would otherwise share the loop
 					// variable t.
 					string levelId = levels[t].ID;
-					wlvl.OnPress += (ButtonObject e) => StartLevel(levelId);
-					AddChild(wlvl);
-					m_elements.Add(wlvl);
+					levelButton.OnPress += (ButtonObject e) => StartLevel(levelId);
+					AddChild(levelButton);
+					m_elements.Add(levelButton);
 
 					// Focus goes to the first open level that has no result yet.
 					if (selection == null && completedResult == 0)
 					{
-						selection = wlvl;
+						selection = levelButton;
 					}
 
 					var number = new LabelObject(this, Controller, Controller.GetFont("numbers"), levels[t].ID, LabelAlign.Center, LabelAlign.Center);
 					number.Position = pos + correction;
 					number.Scale = UIScale * 1.25f;
-					number.Color = completedResult != 0 ? (uint)0x61FFFF : 0xE5C04E;
+					number.Color = completedResult != 0 ? 0x61FFFF : 0xE5C04E;
 					AddChild(number);
 					m_elements.Add(number);
 				}
@@ -179,12 +179,12 @@ namespace Fluids.BusinessLogic.Screens
 				// completedResult is 1-based because it selects frame completedResult - 1.
 				if (t <= lastCompleted + 1 && completedResult != 0)
 				{
-					WindowObject wlvl = new WindowObject(this, Controller.CreateSprite("stars", pos));
-					wlvl.Scale = UIScale;
-					wlvl.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-					wlvl.Sprite.Frame = completedResult - 1;
-					AddChild(wlvl);
-					m_elements.Add(wlvl);
+					WindowObject stars = new WindowObject(this, Controller.CreateSprite("stars", pos));
+					stars.Scale = UIScale;
+					stars.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+					stars.Sprite.Frame = completedResult - 1;
+					AddChild(stars);
+					m_elements.Add(stars);
 				}
 			}
 

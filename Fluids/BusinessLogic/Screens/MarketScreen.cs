@@ -13,11 +13,11 @@ namespace Fluids.BusinessLogic.Screens
   public class MarketScreen : BaseScreen
   {
     /// <summary>
-    /// Overlay alpha drawn each frame. m_blackoutVector is its change per GameTime unit, and
+    /// Overlay alpha drawn each frame. m_blackoutRate is its change per GameTime unit, and
     /// m_blackoutTimeLeft counts the units still to apply.
     /// </summary>
     private float m_blackoutValue;
-    private float m_blackoutVector;
+    private float m_blackoutRate;
     private int m_blackoutTimeLeft;
     private long m_lastUpdate;
     private MarketWindow m_market;
@@ -68,29 +68,29 @@ namespace Fluids.BusinessLogic.Screens
         title.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
         AddChild(title);
 
-        ButtonObject purchaseUpgrade = new ButtonObject(this, controller.CreateSprite("purchase_noads", AlignPosition(560 * scale, 420 * scale)));
-        purchaseUpgrade.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-        purchaseUpgrade.Scale = scale * 0.85f;
-        purchaseUpgrade.OnPress += (button) => HandlePurchasePress("noads");
-        AddChild(purchaseUpgrade);
+        ButtonObject purchaseNoAds = new ButtonObject(this, controller.CreateSprite("purchase_noads", AlignPosition(560 * scale, 420 * scale)));
+        purchaseNoAds.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+        purchaseNoAds.Scale = scale * 0.85f;
+        purchaseNoAds.OnPress += (button) => HandlePurchasePress("noads");
+        AddChild(purchaseNoAds);
 
-        ButtonObject purchaseAmulet1 = new ButtonObject(this, controller.CreateSprite("purchase_5amulets", AlignPosition(1050 * scale, 420 * scale)));
-        purchaseAmulet1.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-        purchaseAmulet1.Scale = scale * 0.85f;
-        purchaseAmulet1.OnPress += (button) => HandlePurchasePress("5amulets");
-        AddChild(purchaseAmulet1);
+        ButtonObject purchase5Amulets = new ButtonObject(this, controller.CreateSprite("purchase_5amulets", AlignPosition(1050 * scale, 420 * scale)));
+        purchase5Amulets.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+        purchase5Amulets.Scale = scale * 0.85f;
+        purchase5Amulets.OnPress += (button) => HandlePurchasePress("5amulets");
+        AddChild(purchase5Amulets);
 
-        ButtonObject purchaseAmulet2 = new ButtonObject(this, controller.CreateSprite("purhcase_20amulets", AlignPosition(560 * scale, 820 * scale)));
-        purchaseAmulet2.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-        purchaseAmulet2.Scale = scale * 0.85f;
-        purchaseAmulet2.OnPress += (button) => HandlePurchasePress("20amulets");
-        AddChild(purchaseAmulet2);
+        ButtonObject purchase20Amulets = new ButtonObject(this, controller.CreateSprite("purhcase_20amulets", AlignPosition(560 * scale, 820 * scale)));
+        purchase20Amulets.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+        purchase20Amulets.Scale = scale * 0.85f;
+        purchase20Amulets.OnPress += (button) => HandlePurchasePress("20amulets");
+        AddChild(purchase20Amulets);
 
-        ButtonObject purchaseAmulet3 = new ButtonObject(this, controller.CreateSprite("purchase_80amulets", AlignPosition(1050 * scale, 820 * scale)));
-        purchaseAmulet3.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
-        purchaseAmulet3.Scale = scale * 0.85f;
-        purchaseAmulet3.OnPress += (button) => HandlePurchasePress("80amulets");
-        AddChild(purchaseAmulet3);
+        ButtonObject purchase80Amulets = new ButtonObject(this, controller.CreateSprite("purchase_80amulets", AlignPosition(1050 * scale, 820 * scale)));
+        purchase80Amulets.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
+        purchase80Amulets.Scale = scale * 0.85f;
+        purchase80Amulets.OnPress += (button) => HandlePurchasePress("80amulets");
+        AddChild(purchase80Amulets);
 
         WindowObject buttonsDivider = new WindowObject(this, controller.CreateSprite("border", AlignPosition(Sprite.Size.X / 2, 1020 * scale)));
         buttonsDivider.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
@@ -120,9 +120,9 @@ namespace Fluids.BusinessLogic.Screens
       /// </summary>
       protected Vector2 AlignPosition(float x, float y)
       {
-        int xx = (int)(x * Scale);
-        int yy = (int)(y * Scale);
-        return new Vector2(xx / Scale, yy / Scale);
+        int pixelx = (int)(x * Scale);
+        int pixely = (int)(y * Scale);
+        return new Vector2(pixelx / Scale, pixely / Scale);
       }
 
       private void HandleBackPress(ButtonObject button)
@@ -230,7 +230,7 @@ namespace Fluids.BusinessLogic.Screens
       m_lastUpdate = GameTime.Now;
     }
 
-    private void HandleBackPress(ButtonObject t)
+    private void HandleBackPress(ButtonObject button)
     {
       m_parent.SwitchScreen(this, ApplicationScreen.StageSelect, true);
     }
@@ -255,7 +255,7 @@ namespace Fluids.BusinessLogic.Screens
     /// </summary>
     protected void Blackout(float target, int time)
     {
-      m_blackoutVector = (target - m_blackoutValue) / (float)time;
+      m_blackoutRate = (target - m_blackoutValue) / time;
       m_blackoutTimeLeft = time;
     }
 
@@ -275,7 +275,7 @@ namespace Fluids.BusinessLogic.Screens
       m_lastUpdate = GameTime.Now;
       m_blackoutValue = 0;
       m_blackoutTimeLeft = 0;
-      m_blackoutVector = 0;
+      m_blackoutRate = 0;
     }
 
     public override bool Update()
@@ -297,7 +297,7 @@ namespace Fluids.BusinessLogic.Screens
         // 20 are applied.
         if (delta > m_blackoutTimeLeft) delta = m_blackoutTimeLeft;
         m_blackoutTimeLeft -= delta;
-        m_blackoutValue += m_blackoutVector * delta;
+        m_blackoutValue += m_blackoutRate * delta;
       }
 
       m_lastUpdate = GameTime.Now;
@@ -318,8 +318,7 @@ namespace Fluids.BusinessLogic.Screens
     /// </summary>
     public override bool Touch(float x, float y, bool press, bool unpress, int pointer)
     {
-      bool processed = false;
-      processed = m_market.Touch(x, y, press, unpress, pointer);
+      bool processed = m_market.Touch(x, y, press, unpress, pointer);
       if (!processed && !m_market.HitTest(x, y) && unpress)
       {
         m_parent.SwitchScreen(this, ApplicationScreen.StageMap, true);

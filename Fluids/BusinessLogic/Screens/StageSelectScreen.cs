@@ -77,7 +77,7 @@ namespace Fluids.BusinessLogic.Screens
 
             m_soundEnabledButton = new ButtonObject(this, controller.CreateSprite("music_button", AlignPosition(ScreenEnd - buttonOffset, ScreenBottom - buttonOffset)));
             // A missing "volatile_sound" key counts as sound on.
-            m_soundEnabledButton.Visible = (!m_player.Data.ContainsKey("volatile_sound") || (bool)m_player.Data["volatile_sound"]) == true;
+            m_soundEnabledButton.Visible = !m_player.Data.ContainsKey("volatile_sound") || (bool)m_player.Data["volatile_sound"];
             m_soundEnabledButton.Sprite.PivotShift = new Vector2(0.5f, 0.5f);
             m_soundEnabledButton.Scale = UIScale;
             m_soundEnabledButton.OnPress += HandleSoundPress;
@@ -103,17 +103,17 @@ namespace Fluids.BusinessLogic.Screens
 
         #region UI Navigation
 
-        private void HandleBackPress(ButtonObject t)
+        private void HandleBackPress(ButtonObject button)
         {
             m_parent.SwitchScreen(this, ApplicationScreen.Start, true);
         }
 
-        private void HandleMarketPress(ButtonObject t)
+        private void HandleMarketPress(ButtonObject button)
         {
             m_parent.SwitchScreen(this, ApplicationScreen.Market, false);
         }
 
-        private void HandleExitPress(ButtonObject t)
+        private void HandleExitPress(ButtonObject button)
         {
             m_player.Data["exit"] = true;
         }
@@ -148,11 +148,11 @@ namespace Fluids.BusinessLogic.Screens
             for (int c = 0; c < stages.Count && c < 5; c++)
             {
                 var stage = stages[c];
-                var levels = m_parent.Player.GetFinishedLevels(stage.ID);
+                var finishedLevels = m_parent.Player.GetFinishedLevels(stage.ID);
 
                 // A stage with no levels never counts as completed, so it never unlocks the next
                 // one.
-                if (levels >= stage.Levels.Count && stage.Levels.Count > 0 && c > lastIndex)
+                if (finishedLevels >= stage.Levels.Count && stage.Levels.Count > 0 && c > lastIndex)
                     lastIndex = c;
 
                 var locked = c > lastIndex + 1;
@@ -187,7 +187,7 @@ namespace Fluids.BusinessLogic.Screens
 
                     // Focus goes to the first unlocked stage whose finished count is not 12. If
                     // there is none, FocusNext chooses.
-                    if (levels != 12 && nextFocused == null)
+                    if (finishedLevels != 12 && nextFocused == null)
                         nextFocused = element;
 
                 }
@@ -232,7 +232,7 @@ namespace Fluids.BusinessLogic.Screens
 
         #region Sound
 
-        private void HandleSoundPress(ButtonObject t)
+        private void HandleSoundPress(ButtonObject button)
         {
             // One toggle drives both sound and music.
             GameSound.SoundEnabled = !GameSound.SoundEnabled;
@@ -298,12 +298,12 @@ namespace Fluids.BusinessLogic.Screens
             {
                 if (m_alphaAnimating)
                 {
-                    var a = Sprite.Alpha + m_alphaVector;
+                    var alpha = Sprite.Alpha + m_alphaVector;
                     // Animation stops once the target is reached or passed. The overshoot of the
                     // last step is clamped to 0..255 below.
-                    if (m_alphaVector > 0 && a >= m_targetAlpha || m_alphaVector < 0 && a <= m_targetAlpha)
+                    if (m_alphaVector > 0 && alpha >= m_targetAlpha || m_alphaVector < 0 && alpha <= m_targetAlpha)
                         m_alphaAnimating = false;
-                    Sprite.Alpha = a > 255 ? 255 : a < 0 ? 0 : a;
+                    Sprite.Alpha = alpha > 255 ? 255 : alpha < 0 ? 0 : alpha;
                 }
                 return base.Update();
             }
