@@ -47,10 +47,10 @@ namespace Fluids.BusinessLogic
       }
     }
 
-    public delegate void PuchaseDelegate(string id, Action<bool> callback);
+    public delegate void PurchaseDelegate(string id, Action<bool> callback);
     public delegate void AchievementDelegate(string id, int level);
 
-    public event PuchaseDelegate OnPurchase;
+    public event PurchaseDelegate OnPurchase;
     public event AchievementDelegate OnAchievement;
 
     /// <summary>
@@ -88,7 +88,7 @@ namespace Fluids.BusinessLogic
         // amount runs from 1 at splash start to 0 at its end. 1 − |2·amount − 1| forms a triangle
         // that peaks mid-splash: with a top byte of 0xFF, alpha is 255 at the midpoint and 127 at
         // a quarter.
-        float amount = (float)(m_splashEnd - GameTime.Now) / (float) (m_splashEnd - m_splashStart);
+        float amount = (float)(m_splashEnd - GameTime.Now) / (m_splashEnd - m_splashStart);
         // The long mask keeps only the top byte after the int widens, giving 0..255.
         int alpha = (int)(((m_splashColor & 0xFF000000L) >> 24) * (1.0f - Math.Abs(amount * 2 - 1)));
         // Each colour channel is scaled by alpha/255, so the tint components are 0 at both ends of
@@ -101,9 +101,7 @@ namespace Fluids.BusinessLogic
         GL.Instance.SetGlobalTint(255, 255, 255, 255, false);
       }
 
-      var ret = base.OnDraw(context);
-    
-      return ret;
+      return base.OnDraw(context);
     }
 
     /// <summary>
@@ -133,8 +131,7 @@ namespace Fluids.BusinessLogic
 
     public override void SetClipRect(int x, int y, int width, int height)
     {
-      GL gl = GL.Instance;
-      gl.glScissor(x, y, width, height);
+      GL.Instance.glScissor(x, y, width, height);
     }
 
     private readonly Dictionary<string, SpriteTemplate> m_spriteTemplates = new Dictionary<string, SpriteTemplate>();
@@ -165,13 +162,13 @@ namespace Fluids.BusinessLogic
 
     public override Font GetFont(string id)
     {
-      Font ret;
-      if (!m_fonts.TryGetValue(id, out ret))
+      Font font;
+      if (!m_fonts.TryGetValue(id, out font))
       {
         LogMessage("Asked to retreive invalid font id " + id);
         return null;
       }
-      return ret;
+      return font;
     }
 
     public override void RegisterSpriteTemplate(string id, float scale, float collisionX, float collisionY, int detail)
@@ -288,8 +285,8 @@ namespace Fluids.BusinessLogic
         for (int x = 0; x < width; x++)
         {
           var index = y*width + x;
-          var currX = (int) (cellWidth*x);
-          var currY = (int) (cellHeight*y);
+          var currX = cellWidth*x;
+          var currY = cellHeight*y;
           float w = cellWidth, h = cellHeight;
           if (currX + w> frame.Width)
           {
@@ -299,8 +296,8 @@ namespace Fluids.BusinessLogic
           {
             h = frame.Height - currY;
           }
-          images[index] = new SpriteData((int)(frame.X + currX),
-           (int)(frame.Y + currY),
+          images[index] = new SpriteData(frame.X + currX,
+           frame.Y + currY,
            (int)(w), (int)(h), (int)(w), (int)(h),
            0, 0,
            frame.Texture, 0);  
@@ -352,7 +349,7 @@ namespace Fluids.BusinessLogic
       // the dynamic texture.
       var images = new SpriteData[] { new SpriteData(0, 0, width, height, width, height, 0, 0, id, 0) };
 
-      template.RegisterAnimation(animationId, new SpriteAtlas(images, width, height, 1.0f), (float)0.0, (float)0.0, 0.0f);
+      template.RegisterAnimation(animationId, new SpriteAtlas(images, width, height, 1.0f), 0.0f, 0.0f, 0.0f);
     }
 
    

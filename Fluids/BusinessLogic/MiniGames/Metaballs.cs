@@ -284,7 +284,7 @@ namespace Fluids.BusinessLogic.MiniGames
         /// </summary>
         private class MetaballSpec : WindowObject
         {
-            private readonly Metaball m_parent;
+            private readonly Metaball m_metaball;
             private readonly float m_scale;
 
             private bool m_active;
@@ -295,7 +295,7 @@ namespace Fluids.BusinessLogic.MiniGames
                 sprite.PivotShift = new Vector2(0.75f, 0.75f);
                 Sprite.Alpha = 0;
                 m_active = false;
-                m_parent = metaball;
+                m_metaball = metaball;
                 m_scale = scale;
             }
 
@@ -327,12 +327,12 @@ namespace Fluids.BusinessLogic.MiniGames
 
             public override bool Update()
             {
-                if (!m_parent.Active)
+                if (!m_metaball.Active)
                 {
                     return false;
                 }
 
-                Position = m_parent.Position*m_scale;
+                Position = m_metaball.Position*m_scale;
 
                 return base.Update();
             }
@@ -588,8 +588,7 @@ namespace Fluids.BusinessLogic.MiniGames
                                                 {
                                                     var template = m_contentManager.GetObject(assetName);
                                                     
-                                                    var objectProxy = new ObjectProxy(assetName, x, y, rotation, template);
-                                                    objectsList.Add(objectProxy);
+                                                    objectsList.Add(new ObjectProxy(assetName, x, y, rotation, template));
                                                 }
                                             }
                                         }
@@ -673,9 +672,9 @@ namespace Fluids.BusinessLogic.MiniGames
                 // so each marker adds its own movement.
                 if (bodyProxy != null)
                 {
-                    var b = (WindowObject) body.UserData;
+                    var bodyObject = (WindowObject) body.UserData;
                     m_world.RemoveBody(body);
-                    b.Remove();
+                    bodyObject.Remove();
                     body = CreateObject(bodyProxy,
                                         m_simulationScale/m_fieldScale,
                                         BodyType.Kinematic);
@@ -701,7 +700,7 @@ namespace Fluids.BusinessLogic.MiniGames
                                         body,
                                         body.Position,
                                         body.Rotation,
-                                        (float)(objectsList[i].Rotation * MathHelper.Rad2Deg),
+                                        objectsList[i].Rotation * MathHelper.Rad2Deg,
                                         type));
             }
         }
@@ -718,7 +717,7 @@ namespace Fluids.BusinessLogic.MiniGames
             for (var j = 0; j < count; j++)
             {
                 var ball = new Metaball(
-                    GetRandomPoint(position.X, position.Y, 20, j, stride),
+                    GetGridPoint(position.X, position.Y, 20, j, stride),
                     s_radius,
                     MetaballColor.Default,
                     m_metaballs.Count);
@@ -745,7 +744,7 @@ namespace Fluids.BusinessLogic.MiniGames
 
             if (template == null)
             {
-                ((IGameUI) Controller).LogError("Asked to create invalid object " + assetName);
+                Controller.LogError("Asked to create invalid object " + assetName);
                 return null;
             }
 
@@ -757,52 +756,52 @@ namespace Fluids.BusinessLogic.MiniGames
                 assetNameReal += "_inactive";
             }
 
-            var sprite = ((IGameUI) Controller).CreateSprite(assetNameReal, position);
+            var sprite = Controller.CreateSprite(assetNameReal, position);
             if (sprite == null)
             {
-                ((IGameUI) Controller).LogError("Asked to create invalid sprite " + assetNameReal);
+                Controller.LogError("Asked to create invalid sprite " + assetNameReal);
                 return null;
             }
 
             Body body = null;
 
-            var radians = (float) (rotation*MathHelper.Rad2Deg);
+            var degrees = rotation*MathHelper.Rad2Deg;
             sprite.PivotShift = new Vector2(0.5f, 0.5f);
 
-            WindowObject parent;
+            WindowObject windowObject;
             switch (template.ObjectType)
             {
                 case (int) TemplateType.InactiveTrap:
                 {
                     var anchor = new WindowObject(this, sprite);
-                    anchor.Rotation = radians;
+                    anchor.Rotation = degrees;
                     AddChild(anchor);
 
-                    var s = ((IGameUI) Controller).CreateSprite(assetName, position);
-                    s.PivotShift = new Vector2(0.5f, 0.5f);
-                    s.Blink(3000);
-                    parent = new TrapObject(this, s, position/m_fieldScale,
+                    var trapSprite = Controller.CreateSprite(assetName, position);
+                    trapSprite.PivotShift = new Vector2(0.5f, 0.5f);
+                    trapSprite.Blink(3000);
+                    windowObject = new TrapObject(this, trapSprite, position/m_fieldScale,
                         (MetaballColor) template.Health, false);
-                    m_traps.Add((TrapObject) parent);
+                    m_traps.Add((TrapObject) windowObject);
                 }
                 break;
                 case (int) TemplateType.Trap:
                 {
-                    parent = new TrapObject(this, sprite, position/m_fieldScale,
+                    windowObject = new TrapObject(this, sprite, position/m_fieldScale,
                         (MetaballColor) template.Health, true);
-                    m_traps.Add((TrapObject) parent);
+                    m_traps.Add((TrapObject) windowObject);
                 }
                 break;
                 case (int) TemplateType.Exit:
                 {
-                    parent = new ExitObject(this, sprite, position/m_fieldScale,
+                    windowObject = new ExitObject(this, sprite, position/m_fieldScale,
                         (MetaballColor) template.Health);
-                    m_exits.Add((ExitObject) parent);
+                    m_exits.Add((ExitObject) windowObject);
                 }
                 break;
                 default:
                 {
-                    parent = new WindowObject(this, sprite);
+                    windowObject = new WindowObject(this, sprite);
                 }
                 break;
             }
@@ -810,8 +809,8 @@ namespace Fluids.BusinessLogic.MiniGames
             if (template.ObjectType == (int) TemplateType.Simple)
             {
                 float density = 1;
-                var width = (float) (template.Width*scaleCoef);
-                var height = (float) (template.Height*scaleCoef);
+                var width = template.Width*scaleCoef;
+                var height = template.Height*scaleCoef;
 
                 body = new Body(m_world);
 
@@ -839,12 +838,12 @@ namespace Fluids.BusinessLogic.MiniGames
                         }
                         foreach (var shape in template.Shapes)
                         {
-                            var v = new Vertices(shape.Length);
-                            foreach (var s in shape)
+                            var vertices = new Vertices(shape.Length);
+                            foreach (var point in shape)
                             {
-                                v.Add(new Microsoft.Xna.Framework.Vector2((s.X*xScale - 0.5f)*width, (-s.Y*yScale + 0.5f)*height));
+                                vertices.Add(new Microsoft.Xna.Framework.Vector2((point.X*xScale - 0.5f)*width, (-point.Y*yScale + 0.5f)*height));
                             }
-                            polygons.Add(v);
+                            polygons.Add(vertices);
                         }
 
                         FixtureFactory.AttachCompoundPolygon(polygons, density, body);
@@ -862,29 +861,29 @@ namespace Fluids.BusinessLogic.MiniGames
                     break;
                     default:
                     {
-                        ((IGameUI) Controller).LogError("Asked to create invalid shape type " + template.ShapeType);
+                        Controller.LogError("Asked to create invalid shape type " + template.ShapeType);
                         return null;
                     }
                 }
 
-                var p = new Microsoft.Xna.Framework.Vector2(position.X*scaleCoef, position.Y*scaleCoef);
-                body.SetTransformIgnoreContacts(ref p, rotation);
+                var bodyPosition = new Microsoft.Xna.Framework.Vector2(position.X*scaleCoef, position.Y*scaleCoef);
+                body.SetTransformIgnoreContacts(ref bodyPosition, rotation);
 
-                body.UserData = parent;
+                body.UserData = windowObject;
             }
 
-            parent.Rotation = radians;
-            AddChild(parent);
+            windowObject.Rotation = degrees;
+            AddChild(windowObject);
 
             return body;
         }
 
-        private Vector2 GetRandomPoint(float x, float y, int radius, int i, int stride)
+        private Vector2 GetGridPoint(float x, float y, int spacing, int i, int stride)
         {
             // Grid slot i is centred horizontally on x with rows going downward, then converted
             // from layout to field units.
-            return new Vector2(x + (i%stride - stride/2)*radius,
-                               y + i/stride*radius)/
+            return new Vector2(x + (i%stride - stride/2)*spacing,
+                               y + i/stride*spacing)/
                    m_fieldScale;
         }
 
@@ -896,11 +895,11 @@ namespace Fluids.BusinessLogic.MiniGames
             {
                 if (m_haveSensor)
                 {
-                    if ((m_lastSensorX != ((IGameUI) Controller).SensorX) ||
-                        (m_lastSensorY != ((IGameUI) Controller).SensorY))
+                    if ((m_lastSensorX != Controller.SensorX) ||
+                        (m_lastSensorY != Controller.SensorY))
                     {
-                        m_lastSensorX = ((IGameUI) Controller).SensorX;
-                        m_lastSensorY = ((IGameUI) Controller).SensorY;
+                        m_lastSensorX = Controller.SensorX;
+                        m_lastSensorY = Controller.SensorY;
 
                         // Tilt is flipped and multiplied by 6. The same gravity goes to both the
                         // rigid bodies and the fluid, so they move together.
@@ -927,37 +926,37 @@ namespace Fluids.BusinessLogic.MiniGames
                                  (float) System.Math.Sin((GameTime.Now - m_startTime)*s_movingBlocksSpeed);
                     var rotation = (GameTime.Now - m_startTime)*s_movingBlocksRotation;
 
-                    foreach (var mo in m_movingObjects)
+                    foreach (var movingObject in m_movingObjects)
                     {
-                        switch (mo.Type)
+                        switch (movingObject.Type)
                         {
                             case MovingObject.MovementType.Move:
                             {
                                 // Move objects oscillate along their own rotated axis by up to
                                 // 1.25 simulation units, with a period of about 6.3 s.
-                                mo.Body.Position = new Microsoft.Xna.Framework.Vector2(mo.Start.X - shiftX * (float)System.Math.Sin(mo.Rotation * MathHelper.Deg2Rad),
-                                                               mo.Start.Y + shiftY*(float)System.Math.Cos(mo.Rotation*MathHelper.Deg2Rad));
+                                movingObject.Body.Position = new Microsoft.Xna.Framework.Vector2(movingObject.Start.X - shiftX * (float)System.Math.Sin(movingObject.Rotation * MathHelper.Deg2Rad),
+                                                               movingObject.Start.Y + shiftY*(float)System.Math.Cos(movingObject.Rotation*MathHelper.Deg2Rad));
                             }
                                 break;
                             case MovingObject.MovementType.RotateCw:
                             {
-                                mo.Body.Rotation = mo.StartRotation + rotation;
+                                movingObject.Body.Rotation = movingObject.StartRotation + rotation;
                             }
                                 break;
                             case MovingObject.MovementType.RotateCcw:
                             {
-                                mo.Body.Rotation = mo.StartRotation - rotation;
+                                movingObject.Body.Rotation = movingObject.StartRotation - rotation;
                             }
                                 break;
                         }
 
                         // The body position is converted back from simulation to layout units so
                         // the sprite follows it.
-                        var x = mo.Body.Position.X/(m_simulationScale/m_fieldScale);
-                                                var y = mo.Body.Position.Y/(m_simulationScale/m_fieldScale);
+                        var x = movingObject.Body.Position.X/(m_simulationScale/m_fieldScale);
+                                                var y = movingObject.Body.Position.Y/(m_simulationScale/m_fieldScale);
                         
-                        ((WindowObject) mo.Body.UserData).Rotation = (float) (mo.Body.Rotation*MathHelper.Rad2Deg);
-                        ((WindowObject) mo.Body.UserData).Position = new Vector2(x, y);
+                        ((WindowObject) movingObject.Body.UserData).Rotation = movingObject.Body.Rotation*MathHelper.Rad2Deg;
+                        ((WindowObject) movingObject.Body.UserData).Position = new Vector2(x, y);
                     }
                 }
             }
@@ -978,7 +977,6 @@ namespace Fluids.BusinessLogic.MiniGames
                     continue;
                 }
 
-                var conflict = false;
                 var particle = (StasisGame.Systems.Particle) m_metaballs[i].Tag;
 
                 m_metaballs[i].Position = new Vector2(particle.position.X / m_simulationScale, particle.position.Y / m_simulationScale);
@@ -1004,9 +1002,9 @@ namespace Fluids.BusinessLogic.MiniGames
                             m_metaballs[i].Color = MetaballColor.Force;
                         }
                         else if ((m_metaballs[i].Color == MetaballColor.Default) ||
-                                 (((byte) m_metaballs[i].Color & 0x7F) == (byte) trap.TrapColor))
+                                 ((m_metaballs[i].Color & MetaballColor.Mask) == trap.TrapColor))
                         {
-                            m_metaballs[i].Color = (MetaballColor)(((byte)trap.TrapColor) | 0x80);
+                            m_metaballs[i].Color = trap.TrapColor | MetaballColor.Force;
                         }
                         else
                         {
@@ -1047,7 +1045,7 @@ namespace Fluids.BusinessLogic.MiniGames
                     // turn off locking color
                     if (lockApplied == false)
                     {
-                        m_metaballs[i].Color = (MetaballColor) ((byte) m_metaballs[i].Color & 0x7F);
+                        m_metaballs[i].Color = m_metaballs[i].Color & MetaballColor.Mask;
                     }
                 }
                 else if (m_metaballs[i].CheckFaded())
@@ -1124,17 +1122,17 @@ namespace Fluids.BusinessLogic.MiniGames
 
                                 // Distance from the corner of the drop's bounding box, in texels,
                                 // times 8. It feeds the highlight channels.
-                                var l = (int)(System.Math.Sqrt(fdx * fdx + fdy * fdy)*8);
+                                var cornerDistance = (int)(System.Math.Sqrt(fdx * fdx + fdy * fdy)*8);
                                 
                                 m_field[index + 3] = (byte) MathHelper.NormalizeInt(value, 0, 255);
 
-                                m_field[index + 1] = (byte) MathHelper.NormalizeInt((m_field[index + 0] + l) / 2, 0, 255);
+                                m_field[index + 1] = (byte) MathHelper.NormalizeInt((m_field[index + 0] + cornerDistance) / 2, 0, 255);
                                 
-                                if (l > 64)
+                                if (cornerDistance > 64)
                                 {
-                                    l = 64;
+                                    cornerDistance = 64;
                                 }
-                                m_field[index + 0] = (byte) MathHelper.NormalizeInt(System.Math.Max(m_field[index + 0], l), 0, 255);
+                                m_field[index + 0] = (byte) MathHelper.NormalizeInt(System.Math.Max(m_field[index + 0], cornerDistance), 0, 255);
 
                                 // Byte 2 keeps the first drop to touch a texel, stored as index
                                 // plus one so that 0 means empty. A later drop landing on the same
@@ -1151,21 +1149,19 @@ namespace Fluids.BusinessLogic.MiniGames
                                         continue;
                                     }
 
-                                    conflict = true;
-
                                     // An overlap between two active drops of different colours is
                                     // recorded once per unordered pair. The smaller index goes
                                     // first so that A–B and B–A give the same key.
-                                    var c = m_field[index + 2] - 1;
-                                    if ((m_metaballs[c].Active == false) ||
-                                        (m_metaballs[i].Color == m_metaballs[c].Color)
+                                    var owner = m_field[index + 2] - 1;
+                                    if ((m_metaballs[owner].Active == false) ||
+                                        (m_metaballs[i].Color == m_metaballs[owner].Color)
                                         )
                                     {
                                         continue;
                                     }
 
                                     var first = i;
-                                    var second = c;
+                                    var second = owner;
                                     if (first > second)
                                     {
                                         var tmp = first;
@@ -1222,13 +1218,13 @@ namespace Fluids.BusinessLogic.MiniGames
             // bytes are replaced in place by the final RGBA colour.
             for (var i = 0; i < m_field.Length; i += 4)
             {
-                var res = m_field[i + 2];
-                if (res == 0)
+                var owner = m_field[i + 2];
+                if (owner == 0)
                 {
                     continue;
                 }
 
-                var ball = m_metaballs[res - 1];
+                var ball = m_metaballs[owner - 1];
                 if (!ball.Visible)
                 {
                     continue;
@@ -1264,7 +1260,7 @@ namespace Fluids.BusinessLogic.MiniGames
 
                 // Only the low seven bits pick the palette; bit 0x80 marks a colour locked by a
                 // trap and does not change how the drop is drawn.
-                switch ((MetaballColor)((byte)ball.Color & 0x7F))
+                switch (ball.Color & MetaballColor.Mask)
                 {
                     case MetaballColor.Black:
                     {
@@ -1351,18 +1347,18 @@ namespace Fluids.BusinessLogic.MiniGames
                 return true;
             }
 
-            if (((byte) one.Color & 0x80) != 0)
+            if ((one.Color & MetaballColor.Force) != 0)
             {
                 // Copying a locked colour counts as a conflict only when the base colours differ.
                 // This avoids a sound when only the lock bit changes.
-                var result = ((byte) one.Color & 0x7F) != ((byte) another.Color & 0x7F);
+                var result = (one.Color & MetaballColor.Mask) != (another.Color & MetaballColor.Mask);
                 another.Color = one.Color;
                 return result;
             }
 
-            if (((byte) another.Color & 0x80) != 0)
+            if ((another.Color & MetaballColor.Force) != 0)
             {
-                var result = ((byte) one.Color & 0x7F) != ((byte) another.Color & 0x7F);
+                var result = (one.Color & MetaballColor.Mask) != (another.Color & MetaballColor.Mask);
                 one.Color = another.Color;
                 return result;
             }
@@ -1413,9 +1409,9 @@ namespace Fluids.BusinessLogic.MiniGames
         /// </summary>
         private bool RecordExit(MetaballColor exitColor, Metaball metaball, bool edge)
         {
-            var metaballColor = (exitColor == MetaballColor.Black) || (exitColor == metaball.Color);
+            var accepted = (exitColor == MetaballColor.Black) || (exitColor == metaball.Color);
 
-            if (!metaballColor)
+            if (!accepted)
             {
                 return false;
             }
@@ -1450,11 +1446,11 @@ namespace Fluids.BusinessLogic.MiniGames
                 var fx = (x - Position.X)/ActualScale/m_fieldScale;
                 var fy = (y - Position.Y)/ActualScale/m_fieldScale;
 
-                var pnt = new Vector2(fx, fy) - new Vector2(m_maxX*0.5f, m_maxY*0.5f);
-                pnt /= 2;
+                var gravity = new Vector2(fx, fy) - new Vector2(m_maxX*0.5f, m_maxY*0.5f);
+                gravity /= 2;
 
-                m_world.Gravity = new Microsoft.Xna.Framework.Vector2(pnt.X*m_simulationScale, pnt.Y*m_simulationScale);
-                m_fluidSimulation.SetGravity(new Microsoft.Xna.Framework.Vector2(pnt.X*m_simulationScale, pnt.Y*m_simulationScale));
+                m_world.Gravity = new Microsoft.Xna.Framework.Vector2(gravity.X*m_simulationScale, gravity.Y*m_simulationScale);
+                m_fluidSimulation.SetGravity(new Microsoft.Xna.Framework.Vector2(gravity.X*m_simulationScale, gravity.Y*m_simulationScale));
 
                 return true;
             }
