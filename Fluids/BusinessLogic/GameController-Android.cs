@@ -283,9 +283,7 @@ namespace Fluids.BusinessLogic
          }
 
 
-         var curState = Windows.Update();
-
-         return curState;
+         return Windows.Update();
       }
 
 
@@ -566,10 +564,10 @@ namespace Fluids.BusinessLogic
          // Load stages
          foreach (KeyValuePair<string, object> pair in m_player.Data)
          {
-            if (pair.Key.ToString().StartsWith("stage_"))
+            if (pair.Key.StartsWith("stage_"))
             {
                // Strips the 6-character "stage_" prefix, so "stage_blue" gives "blue".
-               string stageId = pair.Key.ToString().Substring(6);
+               string stageId = pair.Key.Substring(6);
                
                // One bad entry, including an empty string, abandons the rest of that stage. Levels
                // already added from it are kept.
@@ -604,11 +602,11 @@ namespace Fluids.BusinessLogic
          // Save stages
          if (full)
          {
-            foreach (KeyValuePair<string, IDictionary<string, LevelHistory>> levels in m_player.HistoryRecord)
+            foreach (KeyValuePair<string, IDictionary<string, LevelHistory>> stage in m_player.HistoryRecord)
             {
                System.Text.StringBuilder builder = new System.Text.StringBuilder();
                
-               foreach (KeyValuePair<string, LevelHistory> history in levels.Value)
+               foreach (KeyValuePair<string, LevelHistory> history in stage.Value)
                {
                   LevelHistory h = history.Value;
                   builder.Append(h.LevelId);
@@ -622,7 +620,7 @@ namespace Fluids.BusinessLogic
                }
                
                // Drops the trailing '|'. Example: "1:3:120:2|2:1:300:0".
-               m_player.Data["stage_" + levels.Key] = builder.ToString(0, builder.Length - 1);
+               m_player.Data["stage_" + stage.Key] = builder.ToString(0, builder.Length - 1);
             }
          }
       }
@@ -782,7 +780,7 @@ namespace Fluids.BusinessLogic
       {
          // Every change to Data raises CollectionChanged, which increments Version.
          m_data = new ObservableDictionary<string, object>();
-         ((ObservableDictionary<string, object>) m_data).CollectionChanged += new EventHandler(PlayerBase_CollectionAltered);
+         ((ObservableDictionary<string, object>) m_data).CollectionChanged += new EventHandler(PlayerBase_CollectionChanged);
       }
       
       public IDictionary<string, object> Data
@@ -825,7 +823,7 @@ namespace Fluids.BusinessLogic
          m_version++;
       }
       
-      private void PlayerBase_CollectionAltered(object sender, EventArgs e)
+      private void PlayerBase_CollectionChanged(object sender, EventArgs e)
       {
          m_version++;
       }
@@ -852,7 +850,7 @@ namespace Fluids.BusinessLogic
          {
             // Milliseconds until the next energy point, and 0 when full. Example: 5 minutes after
             // a replenish this gives 600000.
-            return Energy >= MaxEnergy ? 0 : EnergyReplenishInterval - (int) (CustomDateTime.Now.Ticks / 10000 - LastReplenish);
+            return Energy >= MaxEnergy ? 0 : EnergyReplenishInterval - (int) (CustomDateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - LastReplenish);
          }
       }
       
@@ -1038,7 +1036,7 @@ namespace Fluids.BusinessLogic
       ///</summary>
       public bool UpdateTimer()
       {
-         long now = CustomDateTime.Now.Ticks / 10000;
+         long now = CustomDateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
          
          // While energy is full the timestamp follows now, so the 15 minutes start counting from
          // the first spend.

@@ -17,7 +17,7 @@ namespace Fluids.BusinessLogic
             get { return m_lang; }
         }
 
-        public string GetString(string str)
+        public string GetString(string key)
         {
             // Tags match exactly and case-sensitively. Any other tag, including null or "pt-BR",
             // falls to default and gets English.
@@ -27,7 +27,7 @@ namespace Fluids.BusinessLogic
                 default:
                 case "en-us":
                 case "en":
-                    switch (str)
+                    switch (key)
                     {
                         // "Locale" returns the block's canonical tag, so "en" gives "en-us" and
                         // "pt-pt" gives "pt-br".
@@ -77,7 +77,7 @@ namespace Fluids.BusinessLogic
                 case "pt-br":
                 case "pt-pt":
                 case "pt" :
-                    switch (str)
+                    switch (key)
                     {
                         case "Locale": return "pt-br";
                         case "AppName": return "Cores da Magia";
@@ -115,7 +115,7 @@ namespace Fluids.BusinessLogic
                     break;
                 case "ru-ru":
                 case "ru":
-                    switch (str)
+                    switch (key)
                     {
                         case "Locale": return "ru-ru";
                         case "AppName": return "Цвета Магии";
@@ -154,7 +154,7 @@ namespace Fluids.BusinessLogic
                     break;
                 case "uk-ua":
                 case "uk" :
-                    switch (str)
+                    switch (key)
                     {
                         case "Locale": return "uk-ua"; 
                         case "AppName": return "Кольори Магії";
@@ -193,7 +193,7 @@ namespace Fluids.BusinessLogic
             }
             // Unknown keys come back unchanged, so an untranslated key appears as its own name on
             // screen.
-            return str;
+            return key;
         }
     }
 }
