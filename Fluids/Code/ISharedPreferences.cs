@@ -81,8 +81,7 @@ namespace Fluids.Code {
 		/// <returns>Copy of all settings</returns>
 		public IDictionary<String, Object> GetAll() {
 			// A copy is returned so the caller may change it while the store is edited.
-			Dictionary<String, Object> data = new Dictionary<String, Object>(m_preferences.Values);
-			return data;
+			return new Dictionary<String, Object>(m_preferences.Values);
 		}
 
 

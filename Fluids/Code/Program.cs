@@ -384,24 +384,24 @@ namespace Fluids.Code {
 				// The second argument is the previous state, so a press sends false and a release
 				// sends true, matching the keyboard handlers.
 				if (aLeft != lLeft) {
-					m_game.OnKey(3, lLeft == 1, '\0');
+					m_game.OnKey((int)ElmeTro.UI.SpecialKey.Left, lLeft == 1, '\0');
 				}
 				if (aRight != lRight) {
-					m_game.OnKey(4, lRight == 1, '\0');
+					m_game.OnKey((int)ElmeTro.UI.SpecialKey.Right, lRight == 1, '\0');
 				}
 				if (aUp != lUp) {
-					m_game.OnKey(5, lUp == 1, '\0');
+					m_game.OnKey((int)ElmeTro.UI.SpecialKey.Up, lUp == 1, '\0');
 				}
 				if (aDown != lDown) {
-					m_game.OnKey(6, lDown == 1, '\0');
+					m_game.OnKey((int)ElmeTro.UI.SpecialKey.Down, lDown == 1, '\0');
 				}
 				if (aSkip != lSkip) {
-					m_game.OnKey(8, lSkip, '\0');
+					m_game.OnKey((int)ElmeTro.UI.SpecialKey.Enter, lSkip, '\0');
 				}
 				// Back is sent only on the frame it changes while the previous state was pressed,
 				// that is when it is released.
 				if (aBack != lBack && lBack) {
-					m_game.OnKey(2, lBack, '\0');
+					m_game.OnKey((int)ElmeTro.UI.SpecialKey.BackButton, lBack, '\0');
 				}
 				// The stored state is updated only while a pad is connected.
 				m_gamePad = gamePad;
@@ -447,47 +447,47 @@ namespace Fluids.Code {
 			// marking a release.
 			switch (e.Key) {
 			case OpenTK.Input.Key.Left :
-				m_game.OnKey(3, true, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Left, true, '\0');
 				break;
 			case OpenTK.Input.Key.Right :
-				m_game.OnKey(4, true, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Right, true, '\0');
 				break;
 			case OpenTK.Input.Key.Up :
-				m_game.OnKey(5, true, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Up, true, '\0');
 				break;
 			case OpenTK.Input.Key.Down :
-				m_game.OnKey(6, true, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Down, true, '\0');
 				break;
 			// Escape is sent only on release.
 			case OpenTK.Input.Key.Escape :
-				m_game.OnKey(2, true, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Escape, true, '\0');
 				break;
 			case OpenTK.Input.Key.Enter :
-				m_game.OnKey(8, true, '\n');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Enter, true, '\n');
 				break;
 			case OpenTK.Input.Key.Space :
-				m_game.OnKey(7, true, ' ');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Space, true, ' ');
 				break;
 			case OpenTK.Input.Key.BackSpace :
-				m_game.OnKey(21, true, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Backspace, true, '\0');
 				break;
 			case OpenTK.Input.Key.W :
-				m_game.OnKey(45, true, 'w');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.W, true, 'w');
 				break;
 			case OpenTK.Input.Key.A :
-				m_game.OnKey(23, true, 'a');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.A, true, 'a');
 				break;
 			case OpenTK.Input.Key.S :
-				m_game.OnKey(41, true, 's');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.S, true, 's');
 				break;
 			case OpenTK.Input.Key.D :
-				m_game.OnKey(26, true, 'd');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.D, true, 'd');
 				break;
 			case OpenTK.Input.Key.Plus :
-				m_game.OnKey(16, true, '+');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Plus, true, '+');
 				break;
 			case OpenTK.Input.Key.Minus :
-				m_game.OnKey(15, true, '-');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Minus, true, '-');
 				break;
 			}
 		}
@@ -502,43 +502,43 @@ namespace Fluids.Code {
 			// Presses send false; Escape is handled only in HandleKeyUp.
 			switch (e.Key) {
 			case OpenTK.Input.Key.Left :
-				m_game.OnKey(3, false, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Left, false, '\0');
 				break;
 			case OpenTK.Input.Key.Right :
-				m_game.OnKey(4, false, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Right, false, '\0');
 				break;
 			case OpenTK.Input.Key.Up :
-				m_game.OnKey(5, false, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Up, false, '\0');
 				break;
 			case OpenTK.Input.Key.Down :
-				m_game.OnKey(6, false, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Down, false, '\0');
 				break;
 			case OpenTK.Input.Key.Space :
-				m_game.OnKey(7, false, ' ');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Space, false, ' ');
 				break;
 			case OpenTK.Input.Key.Enter :
-				m_game.OnKey(8, false, '\n');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Enter, false, '\n');
 				break;
 			case OpenTK.Input.Key.BackSpace :
-				m_game.OnKey(21, false, '\0');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Backspace, false, '\0');
 				break;
 			case OpenTK.Input.Key.W :
-				m_game.OnKey(45, false, 'w');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.W, false, 'w');
 				break;
 			case OpenTK.Input.Key.A :
-				m_game.OnKey(23, false, 'a');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.A, false, 'a');
 				break;
 			case OpenTK.Input.Key.S :
-				m_game.OnKey(41, false, 's');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.S, false, 's');
 				break;
 			case OpenTK.Input.Key.D :
-				m_game.OnKey(26, false, 'd');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.D, false, 'd');
 				break;
 			case OpenTK.Input.Key.Plus :
-				m_game.OnKey(16, false, '+');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Plus, false, '+');
 				break;
 			case OpenTK.Input.Key.Minus :
-				m_game.OnKey(15, false, '-');
+				m_game.OnKey((int)ElmeTro.UI.SpecialKey.Minus, false, '-');
 				break;
 			}
 		}
@@ -551,7 +551,7 @@ namespace Fluids.Code {
 		/// <param name="sender">Ignored</param>
 		void HandleKeyPress(object sender, KeyPressEventArgs e) {
 			// Every typed character goes to the game as code 22, besides any per-key event above.
-			m_game.OnKey(22, true, e.KeyChar);
+			m_game.OnKey((int)ElmeTro.UI.SpecialKey.Character, true, e.KeyChar);
 		}
 
 
@@ -646,8 +646,7 @@ namespace Fluids.Code {
 			}
 			// Keys in the file that the player no longer has are removed, so the file mirrors the
 			// player data after the commit.
-			System.Collections.Generic.IDictionary<string, object> test = preferences.GetAll();
-			foreach (System.Collections.Generic.KeyValuePair<string, object> pair in test) {
+			foreach (System.Collections.Generic.KeyValuePair<string, object> pair in preferences.GetAll()) {
 				if (!m_game.Player.Data.ContainsKey(pair.Key)) {
 					editor.Remove(pair.Key);
 				}
@@ -659,8 +658,7 @@ namespace Fluids.Code {
 				Close();
 			}
 			if (fb) {
-				string sUrl = "https://social.example/puzzlegame";
-				Process.Start(sUrl);
+				Process.Start("https://social.example/puzzlegame");
 			}
 		}
 

@@ -99,14 +99,14 @@ namespace Fluids.Code {
 			try {
 				// OpenOrCreate makes an empty file on first run; the length check skips reading it
 				// then.
-				using(Stream fSave = File.Open(m_targetDirectory + "settings.bin", FileMode.OpenOrCreate, FileAccess.ReadWrite)) {
-					if (fSave.Length > 0) {
-						BinaryFormatter save = new BinaryFormatter();
-						save.Binder = new SettingsBinder();
-						Dictionary<String,Object> dat = (Dictionary<String,Object>)save.Deserialize(fSave);
+				using(Stream stream = File.Open(m_targetDirectory + "settings.bin", FileMode.OpenOrCreate, FileAccess.ReadWrite)) {
+					if (stream.Length > 0) {
+						BinaryFormatter formatter = new BinaryFormatter();
+						formatter.Binder = new SettingsBinder();
+						Dictionary<String,Object> stored = (Dictionary<String,Object>)formatter.Deserialize(stream);
 						// Values are copied into the dictionary built above, so a failed read
 						// leaves an empty store rather than a partial one.
-						foreach(KeyValuePair<String,Object> pair in dat) {
+						foreach(KeyValuePair<String,Object> pair in stored) {
 							m_values[pair.Key] = pair.Value;
 						}
 					}
@@ -133,9 +133,9 @@ namespace Fluids.Code {
 			try {
 				// OpenOrCreate does not truncate, so data shorter than the old file is written
 				// over its start and any old tail bytes remain.
-				using(Stream fSave = File.Open(m_targetDirectory + "settings.bin", FileMode.OpenOrCreate, FileAccess.ReadWrite)) {
-					BinaryFormatter save = new BinaryFormatter();
-					save.Serialize(fSave, m_values);
+				using(Stream stream = File.Open(m_targetDirectory + "settings.bin", FileMode.OpenOrCreate, FileAccess.ReadWrite)) {
+					BinaryFormatter formatter = new BinaryFormatter();
+					formatter.Serialize(stream, m_values);
 				}
 			} catch(Exception ex) {
 				Console.Error.WriteLine("Error loading data: " + ex);

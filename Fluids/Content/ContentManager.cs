@@ -45,22 +45,22 @@ namespace Fluids.Content
             // Maps each animation "type" attribute to the integer passed to
             // RegisterSpriteAnimation. A name not listed here makes LoadSprite skip that
             // animation.
-            s_animationTypes["idle"]          = 6;
-            s_animationTypes["dead"]          = 8;
-            s_animationTypes["die"]           = 4;
-            s_animationTypes["dead_fire"]     = 15;
-            s_animationTypes["die_fire"]      = 14;
+            s_animationTypes["idle"]          = AnimationType.Idle;
+            s_animationTypes["dead"]          = AnimationType.Dead;
+            s_animationTypes["die"]           = AnimationType.Die;
+            s_animationTypes["dead_fire"]     = AnimationType.DeadFire;
+            s_animationTypes["die_fire"]      = AnimationType.DieFire;
 
-            s_animationTypes["walk"]          = 5;
-            s_animationTypes["attack"]        = 9;
-            s_animationTypes["attacking"]     = 13;
-            s_animationTypes["cast"]          = 3;
-            s_animationTypes["charge"]        = 11;
-            s_animationTypes["prepare"]       = 10;
-            s_animationTypes["damage"]        = 7;
-            s_animationTypes["spawn"]         = 1;
-            s_animationTypes["despawn"]       = 2;
-            s_animationTypes["lightning"]     = 12;
+            s_animationTypes["walk"]          = AnimationType.Walk;
+            s_animationTypes["attack"]        = AnimationType.Attack;
+            s_animationTypes["attacking"]     = AnimationType.Attacking;
+            s_animationTypes["cast"]          = AnimationType.Cast;
+            s_animationTypes["charge"]        = AnimationType.Charge;
+            s_animationTypes["prepare"]       = AnimationType.Prepare;
+            s_animationTypes["damage"]        = AnimationType.TakeDamage;
+            s_animationTypes["spawn"]         = AnimationType.Spawn;
+            s_animationTypes["despawn"]       = AnimationType.Despawn;
+            s_animationTypes["lightning"]     = AnimationType.Lightning;
                                                           
             m_gameUi = gameUi;
         }
@@ -463,8 +463,8 @@ namespace Fluids.Content
                 return null;
             }
 
-            String def = GetAttribute(node, "definition", null);
-            if(def == null)
+            String definition = GetAttribute(node, "definition", null);
+            if(definition == null)
             {
                 m_gameUi.LogMessage("Attribute 'definition' not found for level!");
                 return null;
@@ -481,9 +481,7 @@ namespace Fluids.Content
             String [] target = GetAttribute(node, "target", string.Empty).Split(';');
 
             // The level's sceneId is stored in the LevelTemplate slot named backgroundId.
-            LevelTemplate template = new LevelTemplate(stageId, id, sceneId, time, twoStarsScore, threeStarsScore, def, target, tutorial);
-
-            return template;
+            return new LevelTemplate(stageId, id, sceneId, time, twoStarsScore, threeStarsScore, definition, target, tutorial);
         }
 
         /// <summary>
@@ -556,15 +554,15 @@ namespace Fluids.Content
 
                             // <x> and <y> child elements override the x and y attributes of the
                             // same point.
-                            foreach (XmlNode xNode in pointNode.ChildNodes)
+                            foreach (XmlNode coordinateNode in pointNode.ChildNodes)
                             {
-                                if (StringEquals(xNode.Name, "x"))
+                                if (StringEquals(coordinateNode.Name, "x"))
                                 {                                    
-                                    x = ParseFloat(xNode.InnerText, 0.0f);
+                                    x = ParseFloat(coordinateNode.InnerText, 0.0f);
                                 }
-                                else if (StringEquals(xNode.Name, "y"))
+                                else if (StringEquals(coordinateNode.Name, "y"))
                                 {
-                                    y = ParseFloat(xNode.InnerText, 0.0f);
+                                    y = ParseFloat(coordinateNode.InnerText, 0.0f);
                                 }
                             }                            
 

@@ -256,7 +256,7 @@ namespace Fluids.Tests
         {
             PlayerBase player = new PlayerBase();
             player.Data["energy"] = 1;
-            player.Data["replenish"] = (CustomDateTime.Now.Ticks / 10000).ToString();
+            player.Data["replenish"] = (CustomDateTime.Now.Ticks / System.TimeSpan.TicksPerMillisecond).ToString();
             OpenGLGame game = NewGame(purchases: true, player: player);
             GameScreen screen = StartLevel(game, "blue", 1);
             Assert.Equal(0, game.Player.Energy);

@@ -53,7 +53,7 @@ namespace Fluids.Tests
         public void EnergyRefillsByWholeIntervalsUpToTheMaximum()
         {
             PlayerBase player = new PlayerBase();
-            long now = CustomDateTime.Now.Ticks / 10000;
+            long now = CustomDateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             const int minute = 60000;
 
             player.Energy = 4;

@@ -116,7 +116,7 @@ namespace Fluids.Tests
             game.Player.AddLevelHistory("blue", "1", 12000, 3, 1);
             game.Player.Amulets = 7;
             game.Player.Energy = 4;
-            game.Player.LastReplenish = CustomDateTime.Now.Ticks / 10000 - 60000;
+            game.Player.LastReplenish = CustomDateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - 60000;
             game.Player.Data["volatile_sound"] = false;
             game.SavePreferences(true);
             FieldInfo current = typeof(Fluids.Code.Program).GetField("m_game", BindingFlags.Instance | BindingFlags.NonPublic);
